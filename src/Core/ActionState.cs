@@ -1,0 +1,25 @@
+using System.Numerics;
+
+namespace Cross_platform.Sim.Core;
+
+/// State of the one in-flight basic action: an attack, OR a cast that needs an aim point.
+/// Phase flips Idle -> CastPoint -> (hit) -> Backswing -> Idle.
+public struct ActionState
+{
+    /// <summary>
+    /// Busy is derived from Phase alone, so resetting Phase to Idle is what frees the entity for
+    /// the next action.
+    /// </summary>
+    public readonly bool Busy => Phase != ActionPhase.Idle;
+
+    public ActionPhase Phase;
+
+    /// <summary>
+    /// Slot stays fixed for the whole action, so the ability's definition can be looked up again in
+    /// later phases.
+    /// </summary>
+    public byte Slot;            // which of Entity.Abilities, held across the action
+    public int StartTick;
+    public uint TargetId;
+    public Vector3 AimPoint;
+}

@@ -1,0 +1,17 @@
+using System.Numerics;
+using Cross_platform.Sim.World;
+using Shared;
+
+namespace Cross_platform.Sim.Core;
+
+public enum ProjectileEndReason : byte
+{
+    /// <summary>
+    /// Zero is a hit, so a default-initialised reason reads as HitUnit, not Expired.
+    /// </summary>
+    HitUnit = 0,
+    HitTerrain,
+    Expired,
+    Fizzled,  // target got status-immune before we landed
+    Exploded, // explosive shot: detonated in AOE around the impact point
+}
