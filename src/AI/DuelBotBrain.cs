@@ -50,7 +50,7 @@ public sealed class DuelBotBrain : BrainBase
         foreach (var p in w.Projectiles)
         {
             if (p.Owner == self.Id) continue;
-            if (p.Kind == ProjectileKind.Instant && p.Target == self.Id) inboundInstant = true;
+            if (p.Kind == ProjectileKind.Tracking && p.Target == self.Id) inboundInstant = true;
             if (p.Kind == ProjectileKind.GroundWave && SimWorld.HorizontalDistance(p.Position, self.Position) < 2.3f)
                 waveIncoming = true;
         }

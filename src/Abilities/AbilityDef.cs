@@ -20,7 +20,7 @@ public sealed record AbilityDef
 
     // Derived from payload, not stored. An ability that heals or fires a projectile is a spell
     // at any range; a targeted one within melee distance of the caster is melee.
-    public bool IsMelee => Targeting == Targeting.Target && Projectile == null && Range <= 3.5f && Heal <= 0f;
+    public bool IsMelee => Targeting == Targeting.Unit && Projectile == null && Range <= 3.5f && Heal <= 0f;
     public float CastPoint { get; init; }
     public float Backswing { get; init; }
     public float Cooldown { get; init; }

@@ -228,12 +228,12 @@ public static class AbilityDefs
             Damage = 20f, OnHit = new[] { new StatusApp(StatusType.Stun, 0.8f) },
         });
 
-        // The projectile's pierceCount is 3.
+        // The projectile's MaxHits is 3.
         Add(new AbilityDef
         {
             Id = PowerShot, Name = "Power Shot", Targeting = Targeting.Skillshot,
             CastPoint = 0f, Backswing = 0.25f, Cooldown = 7f, ManaCost = 25f, Range = 20f, Damage = 40f,
-            Projectile = new ProjectileDef(ProjectileKind.Linear, 30f, 0.35f, 20f, pierceCount: 3),
+            Projectile = new ProjectileDef(ProjectileKind.Linear, 30f, 0.35f, 20f, MaxHits: 3),
         });
         Add(new AbilityDef
         {
@@ -262,12 +262,12 @@ public static class AbilityDefs
             CastPoint = 0.2f, Backswing = 0.2f, Cooldown = 1.3f, Range = 8f, Damage = 19f,
             Projectile = new ProjectileDef(ProjectileKind.Tracking, 14f, 0.2f),
         });
-        // Radius and splashRadius are both 2.5 and should be kept equal.
+        // Radius and ExplodeRadius are both 2.5 and should be kept equal.
         Add(new AbilityDef
         {
             Id = Fireball, Name = "Fireball", Targeting = Targeting.Skillshot,
             CastPoint = 0.35f, Backswing = 0.25f, Cooldown = 6f, ManaCost = 30f, Range = 15f, Radius = 2.5f, Damage = 45f,
-            Projectile = new ProjectileDef(ProjectileKind.Linear, 18f, 0.4f, 15f, splashRadius: 2.5f),
+            Projectile = new ProjectileDef(ProjectileKind.Linear, 18f, 0.4f, 15f, ExplodeRadius: 2.5f),
         });
         // The root lasts AoeHeightBand seconds, which is 1.5.
         Add(new AbilityDef
@@ -542,7 +542,7 @@ public static class AbilityDefs
         {
             Id = ImpFlare, Name = "Ember Flare", Targeting = Targeting.Skillshot,
             CastPoint = 0.65f, Backswing = 0.3f, Cooldown = 7f, ManaCost = 20f, Range = 12f, Damage = 24f,
-            Projectile = new ProjectileDef(ProjectileKind.Linear, 12f, 0.35f, 12f, splashRadius: 2f),
+            Projectile = new ProjectileDef(ProjectileKind.Linear, 12f, 0.35f, 12f, ExplodeRadius: 2f),
         });
         Add(new AbilityDef
         {
@@ -561,7 +561,7 @@ public static class AbilityDefs
         {
             Id = DrakeFireball, Name = "Drake Fireball", Targeting = Targeting.Skillshot,
             CastPoint = 0.6f, Backswing = 0.35f, Cooldown = 2.4f, Range = 14f, Damage = 26f,
-            Projectile = new ProjectileDef(ProjectileKind.Linear, 14f, 0.4f, 14f, splashRadius: 2.5f),
+            Projectile = new ProjectileDef(ProjectileKind.Linear, 14f, 0.4f, 14f, ExplodeRadius: 2.5f),
         });
         Add(new AbilityDef
         {

@@ -20,7 +20,7 @@ public static class Hostility
         if (fa != fb) return true; // enemy factions are always hostile
 
         // Same faction:
-        if (fa != Faction.Player) return false; // two hostiles
+        if (fa != Faction.Players) return false; // two hostiles
 
         // A party id of 0 means no party, so two players without a party are not grouped together.
         if (partyA != 0 && partyA == partyB) return false;                       // same party

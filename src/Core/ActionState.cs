@@ -10,7 +10,7 @@ public struct ActionState
     /// Busy is derived from Phase alone, so resetting Phase to Idle is what frees the entity for
     /// the next action.
     /// </summary>
-    public readonly bool Busy => Phase != ActionPhase.Idle;
+    public readonly bool Busy => Phase != ActionPhase.None;
 
     public ActionPhase Phase;
 

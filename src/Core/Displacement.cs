@@ -18,8 +18,6 @@ public struct DashState
     public readonly bool Active => Kind != DashKind.None;
 }
 
-public enum DashStep { Moving, Finished, Blocked }
-
 /// Turning an ability's motion into concrete dash/leap state at cast time, so prediction == server.
 /// A leap with no landing surface within reach returns false - nothing spent.
 public static class Displacement

@@ -3,10 +3,6 @@ using Cross_platform.Sim.Movement;
 
 namespace Cross_platform.Sim.Core;
 
-public enum EntityKind : byte { Player, Enemy, Dummy, Summon, Boss }
-public enum Faction : byte { Player, Hostile, NonCombat, Neutral }
-public enum RespawnMode : byte { FreshClone, Reset }
-
 /// All the small bookkeeping the simulation keeps for one creature: identity,
 /// teams, lifecycle, potions, status timers, equipment, quests, abilities.
 public sealed class Entity
@@ -151,11 +147,4 @@ public sealed class Entity
     /// supplies it.
     /// </summary>
     public int OwnerConnection;       // 0 = AI, nonzero = a human's connection
-}
-
-/// One bag slot.
-public struct ItemStack
-{
-    public uint Id;
-    public int Count;
 }

@@ -1,6 +1,5 @@
 using System.Numerics;
 using Cross_platform.Sim.World;
-using Shared;
 
 namespace Cross_platform.Sim.Core;
 

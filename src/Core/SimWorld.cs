@@ -801,7 +801,7 @@ public sealed partial class SimWorld
             }
         }
 
-        if (result == DashStep.InProgress)
+        if (result == DashStep.Moving)
         {
             return;
         }
@@ -1140,7 +1140,7 @@ public sealed partial class SimWorld
         target.Hp -= amount;
 
         // The aggressor flag is set only for player-on-player damage.
-        if (source != null && source.Faction == Faction.Player && target.Faction == Faction.Player)
+        if (source != null && source.Faction == Faction.Players && target.Faction == Faction.Players)
         {
             source.AggressorUntilTick = Tick + AggressorTicks;
         }
@@ -1236,7 +1236,7 @@ public sealed partial class SimWorld
             {
                 if (Tick >= e.RespawnTick)
                 {
-                    if (e.RespawnMode == RespawnMode.Respawn)
+                    if (e.RespawnMode == RespawnMode.Auto)
                     {
                         Respawn(e);
                     }
@@ -2436,7 +2436,7 @@ public sealed partial class SimWorld
             for (int i = 0; i < def.Objectives.Length; i++)
             {
                 var objective = def.Objectives[i];
-                if (objective.Type == QuestObjectiveType.Kill
+                if (objective.Type == QuestObjectiveType.KillArchetype
                     && string.Equals(objective.Target, archetypeKey, StringComparison.OrdinalIgnoreCase)
                     && active.Progress[i] < objective.Count)
                 {

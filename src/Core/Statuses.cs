@@ -20,13 +20,13 @@ public static class Statuses
     public static bool Stunned(int[] until, int tick) => tick < until[(int)StatusType.Stun];
 
     /// <summary>
-    /// The factors multiply: for example, a slow of 0.5 and a cast slow of 0.8 give 0.4.
+    /// The factors multiply: for example, a slow of 0.5 and a haste of 1.3 give 0.65.
     /// </summary>
     public static float SpeedFactor(int[] until, float[] value, int tick)
     {
         float f = 1f;
         if (tick < until[(int)StatusType.Slow]) f *= value[(int)StatusType.Slow];
-        if (tick < until[(int)StatusType.CastSlow]) f *= value[(int)StatusType.CastSlow];
+        if (tick < until[(int)StatusType.Haste]) f *= value[(int)StatusType.Haste];
         return f;
     }
 }

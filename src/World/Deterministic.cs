@@ -202,7 +202,7 @@ public sealed class EntityManifest
                 case "zone":
                     if (!TryStr(e, "zone_kind", out var zk)) { Warn(warnings, name, "zone missing zone_kind"); break; }
                     var zoneKind = zk.ToLowerInvariant() switch
-                    { "safe" => ZoneKind.Safe, "pvp" => ZoneKind.Pvp, _ => (ZoneKind?)null };
+                    { "safe" => ZoneKind.Safe, "pvp" => ZoneKind.PvpArena, _ => (ZoneKind?)null };
                     if (zoneKind == null) { Warn(warnings, name, $"zone_kind '{zk}' (use safe or pvp)"); break; }
                     float sx = TryFloat(e, "size_x", out var fsx) ? fsx : 20f;
                     float sz = TryFloat(e, "size_z", out var fsz) ? fsz : 20f;

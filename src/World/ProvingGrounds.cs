@@ -181,8 +181,8 @@ public readonly record struct PropPlacement(
     string Model,
     Vector3 Position,
     float Yaw,
-    float Scale,
-    ColliderShape Collider,
+    float Scale = 1f,
+    ColliderShape Collider = ColliderShape.None,
     float ColliderRadiusScale = 1f);
 
 /// <summary>
@@ -299,7 +299,7 @@ public static class WorldCollision
                 }
                 // Top cap as a fan around top[0].
                 for (var k = 1; k < 7; k++)
-                    into.Add((top[0], top[k], top[k + 1], SurfaceType.Flat));
+                    into.Add((top[0], top[k], top[k + 1], SurfaceType.Default));
                 return;
             }
         }
@@ -307,8 +307,8 @@ public static class WorldCollision
 
     private static void Quad(System.Collections.Generic.List<(Vector3 A, Vector3 B, Vector3 C, SurfaceType Surface)> into, Vector3 a, Vector3 b, Vector3 c, Vector3 d)
     {
-        into.Add((a, b, c, SurfaceType.Flat));
-        into.Add((a, c, d, SurfaceType.Flat));
+        into.Add((a, b, c, SurfaceType.Default));
+        into.Add((a, c, d, SurfaceType.Default));
     }
 
     /// <summary>Unit octagon, scaled by the radius; rotation is handled by the yaw composition above.</summary>

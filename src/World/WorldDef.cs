@@ -6,9 +6,9 @@ namespace Cross_platform.Sim.World;
 public readonly record struct SpawnPoint(
     string Kind,
     Vector3 Position,
-    float Radius,
-    int Count,
-    int Level);
+    float Radius = 0f,
+    int Count = 1,
+    int Level = 1);
 
 /// <summary>A named point of interest with a radius.</summary>
-public readonly record struct Landmark(string Name, Vector3 Position, float Radius);
+public readonly record struct Landmark(string Name, Vector3 Position, float Radius = 0f);

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Cross_platform.Sim.Zone;
 
 namespace Cross_platform.Sim.World.Zones;
 
