@@ -26,7 +26,7 @@ public sealed record AbilityDef
     public float Cooldown { get; init; }
     public float ManaCost { get; init; }
     /// <summary>
-    /// Range also feeds IsMelee: at 3.5 or less, with Target targeting, no projectile and no heal,
+    /// Range also feeds IsMelee: at 3.5 or less, with Unit targeting, no projectile and no heal,
     /// the ability counts as melee.
     /// </summary>
     public float Range { get; init; } // cast range
