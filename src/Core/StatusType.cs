@@ -9,7 +9,7 @@ public enum StatusType : byte
     Slow = 0,             // move at (1f - magnitude) speed
     Root,                 // can't move
     Stun,                 // can't move and can't cast
-    Haste,                // move at (1f + magnitude) speed
+    Haste,                // move at magnitude times speed (1.3 = 30% faster)
     DamageReduction,      // incoming damage * (1f - magnitude)
     Shield,               // absorbs incoming damage, then expires
     Lifesteal,            // outgoing damage heals the source for damage * magnitude

@@ -9,8 +9,6 @@ namespace Cross_platform.Sim.Tests;
 
 public class EconomyTests
 {
-    private static int Count(Entity e, ushort item) => e.Inventory.Where(s => s.ItemId == item).Sum(s => s.Count);
-
     [Fact]
     public void QuestsAreAcceptedProgressedAbandonedAndTurnedIn()
     {

@@ -11,8 +11,6 @@ namespace Cross_platform.Sim.Tests;
 
 public class ItemTests
 {
-    private static int Count(Entity e, ushort item) => e.Inventory.Where(s => s.ItemId == item).Sum(s => s.Count);
-
     [Fact]
     public void ItemsAreGivenEquippedUsedDroppedAndPickedUp()
     {

@@ -31,6 +31,8 @@ internal static class TestWorld
     /// <summary>The Verdant Vale and its collision, built once per run.</summary>
     public static (WorldDef Def, CollisionWorld Collision) Vale => _vale.Value;
 
+    public static int Count(Entity e, ushort item) => e.Inventory.Where(s => s.ItemId == item).Sum(s => s.Count);
+
     /// <summary>Sets one tick's input and steps; returns that tick's events.</summary>
     public static List<SimEvent> Act(SimWorld world, Entity e, Func<InputCmd, InputCmd>? shape = null)
     {
