@@ -103,7 +103,7 @@ public class AbilityTests
         Run(world, 60);
         events = Cast(world, warrior, 3, aim: landing, ticks: 20);
         Assert.Equal(landing.X, warrior.Position.X, 1);
-        Assert.Contains(events, e => e.Type == SimEventType.Blast && e.Ability == AbilityDefs.Leap);
+        Assert.Single(events, e => e.Type == SimEventType.Blast && e.Ability == AbilityDefs.Leap);
         Assert.Contains(events, e => e.Type == SimEventType.Damage && e.B == dummy.Id && e.Ability == AbilityDefs.Leap);
 
         // Raise Dead summons zombies three levels under the caster.
