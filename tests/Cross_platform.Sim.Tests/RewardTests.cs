@@ -123,6 +123,7 @@ public class RewardTests
 
         Assert.Equal(150 - Progression.XpToNext(1) - Progression.DeathPenalty(2, 50), victim.Xp);
         Assert.Equal(Progression.MinPvpBountyReward, killer.Gold);
+        Assert.Equal(world.Tick + SimWorld.AggressorTicks, killer.AggressorUntilTick);
         Assert.Equal(Progression.BountyPerKill, killer.Bounty);
         Assert.Equal(1, killer.PvpKills);
         Assert.Equal(1, victim.PvpDeaths);
