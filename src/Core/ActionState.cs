@@ -3,11 +3,11 @@ using System.Numerics;
 namespace Cross_platform.Sim.Core;
 
 /// State of the one in-flight basic action: an attack, OR a cast that needs an aim point.
-/// Phase flips Idle -> CastPoint -> (hit) -> Backswing -> Idle.
+/// Phase flips None -> CastPoint -> (hit) -> Backswing -> None.
 public struct ActionState
 {
     /// <summary>
-    /// Busy is derived from Phase alone, so resetting Phase to Idle is what frees the entity for
+    /// Busy is derived from Phase alone, so resetting Phase to None is what frees the entity for
     /// the next action.
     /// </summary>
     public readonly bool Busy => Phase != ActionPhase.None;

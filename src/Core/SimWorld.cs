@@ -538,12 +538,19 @@ public sealed partial class SimWorld
             // costs nothing and leaves the cooldown untouched.
             e.Mana -= def.ManaCost;
             e.CooldownReadyTick[e.Action.Slot] = Tick + def.CooldownTicks;
-            Fire(e, def, e.Action.TargetId, aim);
+            var targetId = e.Action.TargetId;
+            Fire(e, def, targetId, aim);
             Events.Add(new SimEvent
             {
-                Type = SimEventType.CastFired, Tick = Tick, A = e.Id, B = e.Action.TargetId,
+                Type = SimEventType.CastFired, Tick = Tick, A = e.Id, B = targetId,
                 Ability = def.Id, Position = aim
             });
+            // A dash or leap clears the action as it starts, so it takes no backswing.
+            if (!e.Action.Busy)
+            {
+                return;
+            }
+
             e.Action.Phase = ActionPhase.Backswing;
             e.Action.StartTick = Tick;
             // A zero backswing frees the caster immediately, so another cast or auto-attack can
@@ -1891,6 +1898,12 @@ public sealed partial class SimWorld
             return ItemError.UnknownItem;
         }
 
+        // A trial run on a copy comes first, so an amount that does not all fit adds nothing.
+        if (!AddTo(new List<ItemStack>(e.Inventory), def, count))
+        {
+            return ItemError.InventoryFull;
+        }
+
         var requested = count;
         if (def.MaxStack > 1)
         {
@@ -2403,7 +2416,11 @@ public sealed partial class SimWorld
 
         foreach (var reward in def.ItemRewards)
         {
-            GiveItem(e, reward.ItemId, reward.Count);
+            // A reward that does not fit drops at the player's feet, protected for the player.
+            if (GiveItem(e, reward.ItemId, reward.Count) != ItemError.None)
+            {
+                SpawnLootDrop(e.Position, reward.ItemId, reward.Count, e.Id);
+            }
         }
 
         return QuestError.None;

@@ -27,14 +27,14 @@ public static class PathFinder {
         // prop still expands.
         ground[start] = from.Y;
 
-        // A goal off the ground, or inside a small enclosed pocket, is moved to the nearest standable cell.
+        // A goal off the ground, or inside a small enclosed pocket without the start, is moved to the nearest standable cell.
         var (gx, gz) = Center(goal);
         HashSet<(int, int)>? pocket = null;
         bool goalStandable = WalkableGround(gx, gz, to.Y, world, t, out float goalY);
         if (goalStandable) pocket = Pocket(goal, goalY, world, t, ground, gaps);
         // A goal pocket of 150 cells or fewer counts as enclosed, and the goal moves to a
-        // standable cell outside it.
-        if (!goalStandable || pocket != null) {
+        // standable cell outside it, unless the start lies in the same pocket.
+        if (!goalStandable || (pocket != null && !pocket.Contains(start))) {
             if (NearestStandable(goal, to.Y, world, t, pocket, out var alt, out float altY)) {
                 goal = alt;
                 var (ax, az) = Center(alt);

@@ -2,6 +2,7 @@ using System.Numerics;
 using Cross_platform.Sim.Abilities;
 using Cross_platform.Sim.Content;
 using Cross_platform.Sim.Core;
+using Cross_platform.Sim.Movement;
 using Cross_platform.Sim.World;
 using Xunit;
 using static Cross_platform.Sim.Tests.TestWorld;
@@ -27,6 +28,11 @@ public class BrainTests
         var events = Run(world, 150);
         Assert.Contains(events, e => e.Type == SimEventType.Damage && e.A == bandit.Id && e.B == player.Id);
         Assert.True(SimWorld.HorizontalDistance(bandit.Position, player.Position) < 2f);
+
+        // On top of a bar, a small pocket, a path between two of its cells keeps its goal.
+        var to = new Vector3(34.75f, 1f, 20f);
+        var path = PathFinder.Find(world.Collision, world.Tuning, new Vector3(34.75f, 1f, 10f), to);
+        Assert.Equal(to, path![^1]);
     }
 
     [Fact]

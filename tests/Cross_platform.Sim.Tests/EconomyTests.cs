@@ -36,6 +36,15 @@ public class EconomyTests
         Assert.Equal(3, Count(player, Items.MinorElixir));
         Assert.Contains("slime_season", player.CompletedQuestIds);
 
+        // A reward that does not fit a full bag drops at the player's feet, kept for the player.
+        var full = Spawn(world, "player_ranger", 2f);
+        world.AcceptQuest(full, "slime_season");
+        for (var i = 0; i < 8; i++) world.ApplyDamage(full, Spawn(world, "slime", 3f, i), 1000f, 0);
+        world.GiveItem(full, Items.SlimeGel, 3);
+        for (var i = full.Inventory.Count; i < SimWorld.InventoryCapacity; i++) world.GiveItem(full, Items.IronSword);
+        Assert.Equal(QuestError.None, world.TurnInQuest(full, "slime_season"));
+        Assert.Contains(world.LootDrops, d => d.ItemId == Items.MinorElixir && d.Count == 3 && d.ProtectedFor == full.Id);
+
         Assert.Equal(QuestError.None, world.AcceptQuest(player, "meet_the_merchant"));
         Assert.Equal("Speak with the Merchant", Quests.Get("meet_the_merchant")!.Objectives[0].Describe());
         Assert.False(world.NoteQuestTalk(player, "npc_guard"));
@@ -80,6 +89,14 @@ public class EconomyTests
         Assert.Equal(6, Count(player, Items.MinorElixir));
         Assert.Equal(CraftError.LevelTooLow, world.Craft(player, "craft_iron_dagger"));
         Assert.Equal(CraftError.NotFound, world.Craft(player, "craft_nothing"));
+
+        // A result that only partly fits is not made, and the ingredients come back.
+        world.GiveItem(player, Items.SpiritDust, 2);
+        world.GiveItem(player, Items.MinorElixir, 3);
+        for (var i = player.Inventory.Count; i < SimWorld.InventoryCapacity; i++) world.GiveItem(player, Items.IronSword);
+        Assert.Equal(CraftError.InventoryFull, world.Craft(player, "craft_elixir_batch"));
+        Assert.Equal(3, Count(player, Items.SpiritDust));
+        Assert.Equal(9, Count(player, Items.MinorElixir));
     }
 
     [Fact]
@@ -126,6 +143,13 @@ public class EconomyTests
         Assert.Equal(ItemError.None, world.SellItem(player, "general_store", Items.MinorElixir, 2));
         Assert.Equal(9, player.Gold);
         Assert.Equal(ItemError.NotInInventory, world.SellItem(player, "general_store", Items.MinorElixir));
+
+        // Buying more than the bag holds buys nothing and costs nothing.
+        for (var i = player.Inventory.Count; i < SimWorld.InventoryCapacity - 1; i++) world.GiveItem(player, Items.IronSword);
+        player.Gold = 200;
+        Assert.Equal(ItemError.InventoryFull, world.BuyItem(player, "general_store", Items.MinorElixir, 15));
+        Assert.Equal(200, player.Gold);
+        Assert.Equal(0, Count(player, Items.MinorElixir));
     }
 
     [Fact]

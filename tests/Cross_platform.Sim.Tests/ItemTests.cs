@@ -60,6 +60,12 @@ public class ItemTests
         world.EquipItem(player, Items.IronSword);
         world.GiveItem(player, Items.IronOre, 15);
         Assert.Equal(ItemError.InventoryFull, world.UnequipItem(player, EquipmentSlot.MainHand));
+
+        // A drop that only partly fits stays whole on the ground and adds nothing.
+        var drop = world.SpawnLootDrop(player.Position, Items.IronOre, 8);
+        Assert.Equal(ItemError.InventoryFull, world.PickupLoot(player, drop.Id));
+        Assert.Equal(55, Count(player, Items.IronOre));
+        Assert.Equal(8, world.LootDrops.Single().Count);
     }
 
     [Fact]

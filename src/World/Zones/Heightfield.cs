@@ -70,10 +70,11 @@ public sealed class Heightfield
     public float HeightAt(float x, float z)
     {
         // Clamping keeps ix,iz in 0..Cells-1 so ix+1 and iz+1 stay inside Heights; a point past
-        // the edge takes the edge height. With Cells=4, x far beyond gives fx=3.9999, cell 3.
+        // the edge takes the edge height. With Cells=4, x far beyond gives fx=3.9999, cell 3. From
+        // 4096 cells on, Cells - 1e-4f rounds to Cells, so the cell index is clamped as well.
         var fx = Math.Clamp(x / CellSize, 0f, Cells - 1e-4f);
         var fz = Math.Clamp(z / CellSize, 0f, Cells - 1e-4f);
-        int ix = (int)fx, iz = (int)fz;
+        int ix = Math.Min((int)fx, Cells - 1), iz = Math.Min((int)fz, Cells - 1);
         float u = fx - ix, v = fz - iz;
 
         float hA = this[ix, iz];

@@ -508,7 +508,7 @@ public static class VerdantVale
         float valley = Mask(ValleySdf(p, riverDist), 4f);
         // The town mask is pushed 2 m outward, so the ground is already nearly flat just outside
         // the walls.
-        float town = Mask(TownSdf(p) + 2f, 4f);
+        float town = Mask(TownSdf(p) - 2f, 4f);
         float arena = Mask(ArenaSdf(p), 4f);
         float crypt = Mask(CryptTopSdf(p), 4f);
         // Base relief is 0.6. Valley, town, arena and crypt top each pull it toward their own
