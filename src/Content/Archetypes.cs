@@ -106,45 +106,45 @@ public static class Archetypes
         Add(new ArchetypeDef { Id = BoneWarden, Key = "bone_warden", DisplayName = "The Bone Warden",
             Model = "skeletons/Skeleton_Warrior", Scale = 1.7f, TintR = 210, TintG = 225, TintB = 255,
             Hp = 1400, HpRegen = 0, Speed = 0.9f,
-            Abilities = new ushort[] { 70, 71, 72, 73, 74 },
+            Abilities = new ushort[] { AbilityDefs.WardenCleave, AbilityDefs.BoneLeap, AbilityDefs.GraveMark, AbilityDefs.RaiseBones, AbilityDefs.BoneNova },
             XpReward = 1500, GoldMin = 200, GoldMax = 350, Brain = BrainKind.Boss, IsBoss = true,
             AggroRadius = 13f, LeashRadius = 20f, RespawnMin = 600, RespawnMax = 600,
-            LootTable = new[] { new LootTableEntry(20, 0.35f, 1, 1), new LootTableEntry(21, 0.35f, 1, 1), new LootTableEntry(17, 0.6f, 1, 2) } });
+            LootTable = new[] { new LootTableEntry(Items.WardenBonecleaver, 0.35f, 1, 1), new LootTableEntry(Items.WardenRibcage, 0.35f, 1, 1), new LootTableEntry(Items.GreaterElixir, 0.6f, 1, 2) } });
         Add(new ArchetypeDef { Id = DrownedKing, Key = "drowned_king", DisplayName = "The Drowned King",
             Model = "monsters/Blue_Demon", Scale = 1.15f, TintR = 170, TintG = 220, TintB = 255,
             Hp = 2600, HpRegen = 0, Speed = 0.9f,
-            Abilities = new ushort[] { 75, 76, 77, 78, 79 },
+            Abilities = new ushort[] { AbilityDefs.DeepClaw, AbilityDefs.TidalLeap, AbilityDefs.Maelstrom, AbilityDefs.CallOfTheDeep, AbilityDefs.Undertow },
             XpReward = 2600, GoldMin = 400, GoldMax = 700, Brain = BrainKind.Boss, IsBoss = true,
             AggroRadius = 15f, LeashRadius = 24f, RespawnMin = 600, RespawnMax = 600,
-            LootTable = new[] { new LootTableEntry(22, 0.3f, 1, 1), new LootTableEntry(23, 0.3f, 1, 1), new LootTableEntry(24, 0.3f, 1, 1), new LootTableEntry(14, 1f, 3, 6) } });
+            LootTable = new[] { new LootTableEntry(Items.DrownedCrown, 0.3f, 1, 1), new LootTableEntry(Items.TidecallerStaff, 0.3f, 1, 1), new LootTableEntry(Items.PearlOfTheDeep, 0.3f, 1, 1), new LootTableEntry(Items.SpiritDust, 1f, 3, 6) } });
 
         // ---------------- demon camp
         Add(new ArchetypeDef { Id = EmberImp, Key = "ember_imp", DisplayName = "Ember Imp",
             Model = "monsters/Demon_2", Scale = 1.1f, TintR = 255, TintG = 150, TintB = 90,
             Hp = 110, Mana = 100, HpRegen = 1, ManaRegen = 4, Speed = 0.85f,
-            Abilities = new ushort[] { 80, 81 },
+            Abilities = new ushort[] { AbilityDefs.ImpFirebolt, AbilityDefs.ImpFlare },
             XpReward = 55, GoldMin = 6, GoldMax = 14, Brain = BrainKind.Caster, AggroRadius = 12f,
-            LootTable = new[] { new LootTableEntry(14, 0.25f, 1, 1), new LootTableEntry(10, 0.1f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.SpiritDust, 0.25f, 1, 1), new LootTableEntry(Items.MinorElixir, 0.1f, 1, 1) } });
         Add(new ArchetypeDef { Id = MagmaGolem, Key = "magma_golem", DisplayName = "Magma Golem",
             Model = "monsters/Goleling_Evolved", Scale = 1.3f, TintR = 255, TintG = 120, TintB = 80,
             Hp = 260, HpRegen = 2, Speed = 0.6f,
-            Abilities = new ushort[] { 82 },
+            Abilities = new ushort[] { AbilityDefs.GolemSlam },
             XpReward = 70, GoldMin = 8, GoldMax = 16, Brain = BrainKind.Melee,
-            LootTable = new[] { new LootTableEntry(25, 0.6f, 1, 1), new LootTableEntry(13, 0.3f, 1, 2) } });
+            LootTable = new[] { new LootTableEntry(Items.EmberCore, 0.6f, 1, 1), new LootTableEntry(Items.IronOre, 0.3f, 1, 2) } });
         Add(new ArchetypeDef { Id = FireDrake, Key = "fire_drake", DisplayName = "Fire Drake",
             Model = "monsters/Dragon_Evolved", Scale = 0.9f, TintR = 255, TintG = 130, TintB = 100,
             Hp = 170, HpRegen = 1, Speed = 0.85f,
-            Abilities = new ushort[] { 83, 84 },
+            Abilities = new ushort[] { AbilityDefs.DrakeBite, AbilityDefs.DrakeFireball },
             XpReward = 65, GoldMin = 8, GoldMax = 16, Brain = BrainKind.Archer, AggroRadius = 13f,
-            LootTable = new[] { new LootTableEntry(25, 0.25f, 1, 1), new LootTableEntry(12, 0.3f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.EmberCore, 0.25f, 1, 1), new LootTableEntry(Items.WolfPelt, 0.3f, 1, 1) } });
         Add(new ArchetypeDef { Id = CinderWarlord, Key = "cinder_warlord", DisplayName = "The Cinder Warlord",
             Model = "monsters/Orc", Scale = 1.6f, TintR = 255, TintG = 110, TintB = 90,
             Hp = 2200, HpRegen = 0, Speed = 0.9f,
-            Abilities = new ushort[] { 85, 86, 87, 88, 89 },
+            Abilities = new ushort[] { AbilityDefs.WarlordCleave, AbilityDefs.WarlordLeap, AbilityDefs.MagmaMark, AbilityDefs.CallWarband, AbilityDefs.InfernoNova },
             XpReward = 2200, GoldMin = 300, GoldMax = 500, Brain = BrainKind.Boss, IsBoss = true,
             AggroRadius = 13f, LeashRadius = 24f, RespawnMin = 300, RespawnMax = 420,
-            LootTable = new[] { new LootTableEntry(29, 0.3f, 1, 1), new LootTableEntry(28, 0.3f, 1, 1),
-                                new LootTableEntry(25, 1f, 2, 4), new LootTableEntry(17, 0.5f, 1, 2) } });
+            LootTable = new[] { new LootTableEntry(Items.WarlordsHelm, 0.3f, 1, 1), new LootTableEntry(Items.MagmaPlate, 0.3f, 1, 1),
+                                new LootTableEntry(Items.EmberCore, 1f, 2, 4), new LootTableEntry(Items.GreaterElixir, 0.5f, 1, 2) } });
 
         // ---------------- non-combat
         Add(new ArchetypeDef { Id = TrainingDummy, Key = "training_dummy", DisplayName = "Training Dummy",
@@ -163,54 +163,54 @@ public static class Archetypes
         Add(new ArchetypeDef { Id = Bandit, Key = "bandit", DisplayName = "Bandit",
             Model = "adventurers/Rogue_Hooded", TintR = 200, TintG = 150, TintB = 110,
             Hp = 100, HpRegen = 1, Speed = 0.8f,
-            Abilities = new ushort[] { 50 },
+            Abilities = new ushort[] { AbilityDefs.BanditSlash },
             XpReward = 20, GoldMin = 2, GoldMax = 6, Brain = BrainKind.Melee,
-            LootTable = new[] { new LootTableEntry(12, 0.35f, 1, 1), new LootTableEntry(13, 0.2f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.WolfPelt, 0.35f, 1, 1), new LootTableEntry(Items.IronOre, 0.2f, 1, 1) } });
         Add(new ArchetypeDef { Id = OrcWarrior, Key = "orc_warrior", DisplayName = "Orc Warrior",
             Model = "monsters/Orc",
             Hp = 180, HpRegen = 1.5f, Speed = 0.75f,
-            Abilities = new ushort[] { 51 },
+            Abilities = new ushort[] { AbilityDefs.OrcCleaver },
             XpReward = 40, GoldMin = 5, GoldMax = 12, Brain = BrainKind.Melee,
-            LootTable = new[] { new LootTableEntry(13, 0.3f, 1, 2) } });
+            LootTable = new[] { new LootTableEntry(Items.IronOre, 0.3f, 1, 2) } });
         Add(new ArchetypeDef { Id = OrcShaman, Key = "orc_shaman", DisplayName = "Orc Shaman",
             Model = "monsters/Orc", TintR = 170, TintG = 130, TintB = 230,
             Hp = 120, Mana = 100, HpRegen = 1, ManaRegen = 4, Speed = 0.8f,
-            Abilities = new ushort[] { 52, 53 },
+            Abilities = new ushort[] { AbilityDefs.ShamanStaff, AbilityDefs.ShamanHex },
             XpReward = 40, GoldMin = 5, GoldMax = 12, Brain = BrainKind.Caster, AggroRadius = 12f,
-            LootTable = new[] { new LootTableEntry(14, 0.3f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.SpiritDust, 0.3f, 1, 1) } });
         Add(new ArchetypeDef { Id = Zombie, Key = "zombie", DisplayName = "Zombie",
             Model = "skeletons/Skeleton_Minion",
             Hp = 200, HpRegen = 1, Speed = 0.6f,
-            Abilities = new ushort[] { 54 },
+            Abilities = new ushort[] { AbilityDefs.ZombieBite },
             XpReward = 35, GoldMin = 4, GoldMax = 10, Brain = BrainKind.Melee, AggroRadius = 8f,
-            LootTable = new[] { new LootTableEntry(14, 0.25f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.SpiritDust, 0.25f, 1, 1) } });
         Add(new ArchetypeDef { Id = SkeletonArcher, Key = "skeleton_archer", DisplayName = "Skeleton Archer",
             Model = "skeletons/Skeleton_Rogue",
             Hp = 140, HpRegen = 1, Speed = 0.8f,
-            Abilities = new ushort[] { 64, 55 },
+            Abilities = new ushort[] { AbilityDefs.SkeletonJab, AbilityDefs.BoneArrow },
             XpReward = 40, GoldMin = 5, GoldMax = 12, Brain = BrainKind.Archer, AggroRadius = 13f,
-            LootTable = new[] { new LootTableEntry(13, 0.25f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.IronOre, 0.25f, 1, 1) } });
         Add(new ArchetypeDef { Id = Ghost, Key = "ghost", DisplayName = "Ghost",
             Model = "monsters/Ghost", TintR = 210, TintG = 230, TintB = 255,
             Hp = 100, Mana = 50, HpRegen = 1, ManaRegen = 2, Speed = 0.85f,
-            Abilities = new ushort[] { 56, 0, 57 },
+            Abilities = new ushort[] { AbilityDefs.GhostTouch, AbilityDefs.None, AbilityDefs.GhostBlink },
             XpReward = 45, GoldMin = 6, GoldMax = 14, Brain = BrainKind.Ghost, AggroRadius = 11f,
-            LootTable = new[] { new LootTableEntry(14, 0.35f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.SpiritDust, 0.35f, 1, 1) } });
         Add(new ArchetypeDef { Id = Vampire, Key = "vampire", DisplayName = "Vampire",
             Model = "monsters/Demon",
             Hp = 420, HpRegen = 2, Speed = 0.9f,
-            Abilities = new ushort[] { 58, 59 },
+            Abilities = new ushort[] { AbilityDefs.VampireClaw, AbilityDefs.VampireLeap },
             XpReward = 110, GoldMin = 15, GoldMax = 35, Brain = BrainKind.Vampire, AggroRadius = 10f,
             RespawnMin = 40, RespawnMax = 60,
-            LootTable = new[] { new LootTableEntry(14, 0.5f, 1, 2), new LootTableEntry(7, 0.08f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.SpiritDust, 0.5f, 1, 2), new LootTableEntry(Items.JadeAmulet, 0.08f, 1, 1) } });
         Add(new ArchetypeDef { Id = VampireLord, Key = "vampire_lord", DisplayName = "Vampire Lord",
             Model = "monsters/Demon",
             Scale = 1.4f, TintR = 255, TintG = 190, TintB = 190,
             Hp = 2400, HpRegen = 0, Speed = 0.9f,
-            Abilities = new ushort[] { 60, 59, 61, 62, 63 },
+            Abilities = new ushort[] { AbilityDefs.LordClaw, AbilityDefs.VampireLeap, AbilityDefs.BloodMeteor, AbilityDefs.RaiseDead, AbilityDefs.BloodNova },
             XpReward = 1200, GoldMin = 150, GoldMax = 300, Brain = BrainKind.Boss, IsBoss = true,
             AggroRadius = 12f, LeashRadius = 30f, RespawnMin = 120, RespawnMax = 120,
-            LootTable = new[] { new LootTableEntry(9, 0.6f, 1, 1), new LootTableEntry(8, 0.4f, 1, 1), new LootTableEntry(14, 1f, 3, 5) } });
+            LootTable = new[] { new LootTableEntry(Items.OrcishPlate, 0.6f, 1, 1), new LootTableEntry(Items.BanditDagger, 0.4f, 1, 1), new LootTableEntry(Items.SpiritDust, 1f, 3, 5) } });
 
         // ---------------- NPCs
         Add(new ArchetypeDef { Id = NpcKeeper, Key = "npc_keeper", DisplayName = "Keeper",
@@ -256,38 +256,38 @@ public static class Archetypes
             Model = "monsters/Bunny", Scale = 0.45f, TintR = 200, TintG = 170, TintB = 140,
             Hp = 35, HpRegen = 1, Speed = 0.85f, XpReward = 5,
             Brain = BrainKind.Skittish,
-            LootTable = new[] { new LootTableEntry(30, 0.75f, 1, 2) },
+            LootTable = new[] { new LootTableEntry(Items.RoughHide, 0.75f, 1, 2) },
             RespawnMin = 25, RespawnMax = 45 });
         Add(new ArchetypeDef { Id = Fowl, Key = "fowl", DisplayName = "Wild Fowl",
             Model = "monsters/Chicken", Scale = 0.45f,
             Hp = 25, HpRegen = 1, Speed = 0.7f, XpReward = 4,
             Brain = BrainKind.Skittish,
-            LootTable = new[] { new LootTableEntry(31, 0.8f, 1, 3) },
+            LootTable = new[] { new LootTableEntry(Items.Feather, 0.8f, 1, 3) },
             RespawnMin = 25, RespawnMax = 45 });
         Add(new ArchetypeDef { Id = Slime, Key = "slime", DisplayName = "Slime",
             Model = "monsters/Green_Blob", Scale = 0.55f,
             Hp = 70, HpRegen = 1, Speed = 0.6f,
-            Abilities = new ushort[] { 100 },
+            Abilities = new ushort[] { AbilityDefs.SlimeSlap },
             XpReward = 14, GoldMin = 1, GoldMax = 3, Brain = BrainKind.Melee, AggroRadius = 7f,
-            LootTable = new[] { new LootTableEntry(32, 0.5f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.SlimeGel, 0.5f, 1, 1) } });
         Add(new ArchetypeDef { Id = BogFrog, Key = "bog_frog", DisplayName = "Bog Frog",
             Model = "monsters/Frog", Scale = 0.6f, TintR = 170, TintG = 210, TintB = 150,
             Hp = 130, HpRegen = 1, Speed = 0.7f,
-            Abilities = new ushort[] { 103 },
+            Abilities = new ushort[] { AbilityDefs.FrogLash },
             XpReward = 24, GoldMin = 2, GoldMax = 5, Brain = BrainKind.Melee, AggroRadius = 8f,
-            LootTable = new[] { new LootTableEntry(32, 0.35f, 1, 1), new LootTableEntry(30, 0.25f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.SlimeGel, 0.35f, 1, 1), new LootTableEntry(Items.RoughHide, 0.25f, 1, 1) } });
         Add(new ArchetypeDef { Id = Mushnub, Key = "mushnub", DisplayName = "Mushnub",
             Model = "monsters/Mushnub", Scale = 0.65f,
             Hp = 150, HpRegen = 1, Speed = 0.6f,
-            Abilities = new ushort[] { 101 },
+            Abilities = new ushort[] { AbilityDefs.MushnubBash },
             XpReward = 32, GoldMin = 3, GoldMax = 8, Brain = BrainKind.Melee, AggroRadius = 8f,
-            LootTable = new[] { new LootTableEntry(15, 0.4f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.Herb, 0.4f, 1, 1) } });
         Add(new ArchetypeDef { Id = Armabee, Key = "armabee", DisplayName = "Armabee",
             Model = "monsters/Armabee", Scale = 0.55f,
             Hp = 110, HpRegen = 1, Speed = 0.85f,
-            Abilities = new ushort[] { 102 },
+            Abilities = new ushort[] { AbilityDefs.BeeSting },
             XpReward = 34, GoldMin = 3, GoldMax = 8, Brain = BrainKind.Melee, AggroRadius = 9f,
-            LootTable = new[] { new LootTableEntry(14, 0.2f, 1, 1), new LootTableEntry(31, 0.3f, 1, 1) } });
+            LootTable = new[] { new LootTableEntry(Items.SpiritDust, 0.2f, 1, 1), new LootTableEntry(Items.Feather, 0.3f, 1, 1) } });
     }
 
     private static void Add(ArchetypeDef d)
@@ -378,7 +378,7 @@ public static class Archetypes
         // Levels outside 1..20 are clamped before they are stored, so e.Level never leaves that
         // range. An archetype that is not registered still gets its level set but keeps its old
         // stats.
-        level = Math.Clamp(level, 1, 20);
+        level = Math.Clamp(level, 1, Progression.MaxLevel);
         e.Level = level;
         if (def == null) return;
 
@@ -422,7 +422,7 @@ public static class Archetypes
         Array.Clear(e.Abilities);
         // At most six slots are copied; a kit with more entries is cut off. A 0 in a kit, as in
         // the Ghost's, is copied as is and keeps the later ability in its own slot.
-        for (int i = 0; i < d.Abilities.Length && i < 6; i++)
+        for (int i = 0; i < d.Abilities.Length && i < Entity.SlotCount; i++)
             e.Abilities[i] = d.Abilities[i];
 
         // baseline stat block, then scale

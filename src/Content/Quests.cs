@@ -50,9 +50,9 @@ public static class Quests
                 new QuestObjectiveDef(QuestObjectiveType.CollectItem, "slime_gel", 3)
             ],
             XpReward = 160, GoldReward = 20,
-            ItemRewards = [new ItemReward(10, 3)]
+            ItemRewards = [new ItemReward(Items.MinorElixir, 3)]
         });
-        // Same item reward as slime_seaon's item 10 x3; ItemReward takes an item id and a count.
+        // Same item reward as slime_season's, three Minor Elixirs; ItemReward takes an item id and a count.
         Add(new QuestDef
         {
             Id = "gather_pelts", Name = "Wolf Pelts", GiverNpcKey = "npc_keeper",
@@ -61,7 +61,7 @@ public static class Quests
             Description = "The bandits strip wolf pelts from the hills. The keeper wants them for the winter stores.",
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.CollectItem, "wolf_pelt", 5)],
             XpReward = 140,
-            ItemRewards = [new ItemReward(10, 3)]
+            ItemRewards = [new ItemReward(Items.MinorElixir, 3)]
         });
         Add(new QuestDef
         {
@@ -134,7 +134,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "orc_warrior", 12)],
             XpReward = 520, GoldReward = 70,
             RequiredLevel = 3,
-            ItemRewards = [new ItemReward(8, 1)]
+            ItemRewards = [new ItemReward(Items.BanditDagger, 1)]
         });
         // Requires orc_threat, which is itself ungated beyond level 3, so this chain starts at
         // level 3.
@@ -147,7 +147,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "orc_shaman", 6)],
             XpReward = 360, GoldReward = 50,
             RequiredLevel = 4, RequiresQuestId = "orc_threat",
-            ItemRewards = [new ItemReward(11, 3)]
+            ItemRewards = [new ItemReward(Items.ManaDraught, 3)]
         });
         Add(new QuestDef
         {
@@ -169,7 +169,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "armabee", 8)],
             XpReward = 360, GoldReward = 45,
             RequiredLevel = 4, RequiresQuestId = "mushroom_rot",
-            ItemRewards = [new ItemReward(4, 1)]
+            ItemRewards = [new ItemReward(Items.LeatherVest, 1)]
         });
         Add(new QuestDef
         {
@@ -190,7 +190,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.CollectItem, "slime_gel", 6)],
             XpReward = 180, GoldReward = 20,
             RequiredLevel = 2,
-            ItemRewards = [new ItemReward(10, 4)]
+            ItemRewards = [new ItemReward(Items.MinorElixir, 4)]
         });
         // Kills of bog_frog here are a separate count from frog_bounty's 10, which must be
         // completed first.
@@ -207,7 +207,7 @@ public static class Quests
             ],
             XpReward = 480, GoldReward = 60,
             RequiredLevel = 3, RequiresQuestId = "frog_bounty",
-            ItemRewards = [new ItemReward(6, 1)]
+            ItemRewards = [new ItemReward(Items.TravelBoots, 1)]
         });
         Add(new QuestDef
         {
@@ -240,7 +240,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "ghost", 6)],
             XpReward = 520, GoldReward = 60,
             RequiredLevel = 7, RequiresQuestId = "graveyard_shift",
-            ItemRewards = [new ItemReward(11, 3)]
+            ItemRewards = [new ItemReward(Items.ManaDraught, 3)]
         });
         // Starts a second gravekeeper chain with the_drowned_king; it has no quest prerequisite,
         // only level 7.
@@ -253,7 +253,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "bone_warden", 1)],
             XpReward = 900, GoldReward = 120,
             RequiredLevel = 7,
-            ItemRewards = [new ItemReward(17, 3)]
+            ItemRewards = [new ItemReward(Items.GreaterElixir, 3)]
         });
         Add(new QuestDef
         {
@@ -264,7 +264,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "vampire", 5)],
             XpReward = 700, GoldReward = 90,
             RequiredLevel = 9, RequiresQuestId = "restless_spirits",
-            ItemRewards = [new ItemReward(7, 1)]
+            ItemRewards = [new ItemReward(Items.JadeAmulet, 1)]
         });
         Add(new QuestDef
         {
@@ -275,7 +275,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "vampire_lord", 1)],
             XpReward = 1100, GoldReward = 150,
             RequiredLevel = 10, RequiresQuestId = "vampire_hunters",
-            ItemRewards = [new ItemReward(19, 1)]
+            ItemRewards = [new ItemReward(Items.VampiricFang, 1)]
         });
         // RequiredLevel 9 is above the_warden_below's 7, so finishing the prerequisite is not
         // enough on its own.
@@ -288,7 +288,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "drowned_king", 1)],
             XpReward = 1600, GoldReward = 300,
             RequiredLevel = 9, RequiresQuestId = "the_warden_below",
-            ItemRewards = [new ItemReward(24, 1)]
+            ItemRewards = [new ItemReward(Items.PearlOfTheDeep, 1)]
         });
         // Start of the npc_quartermaster chain: ashes_and_embers -> golem_breaker -> drake_hunt ->
         // the_warcamp -> the_cinder_warlord, levels 10 to 15.
@@ -301,7 +301,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "ember_imp", 6)],
             XpReward = 900, GoldReward = 80,
             RequiredLevel = 10,
-            ItemRewards = [new ItemReward(17, 2)]
+            ItemRewards = [new ItemReward(Items.GreaterElixir, 2)]
         });
         // RequiresQuestId set before other members; initializer order does not matter, only the
         // final values.
@@ -319,7 +319,7 @@ public static class Quests
             ],
             XpReward = 1200, GoldReward = 120,
             RequiredLevel = 11,
-            ItemRewards = [new ItemReward(26, 1)]
+            ItemRewards = [new ItemReward(Items.DrakescaleBoots, 1)]
         });
         Add(new QuestDef
         {
@@ -331,7 +331,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "fire_drake", 5)],
             XpReward = 1500, GoldReward = 160,
             RequiredLevel = 12,
-            ItemRewards = [new ItemReward(27, 1)]
+            ItemRewards = [new ItemReward(Items.CinderforgedBlade, 1)]
         });
         // Reuses the orc_warrior archetype from orc_threat; each quest counts toward its own
         // objective.
@@ -345,7 +345,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "orc_warrior", 8)],
             XpReward = 1900, GoldReward = 200,
             RequiredLevel = 14,
-            ItemRewards = [new ItemReward(28, 1)]
+            ItemRewards = [new ItemReward(Items.MagmaPlate, 1)]
         });
         Add(new QuestDef
         {
@@ -357,7 +357,7 @@ public static class Quests
             Objectives = [new QuestObjectiveDef(QuestObjectiveType.KillArchetype, "cinder_warlord", 1)],
             XpReward = 3000, GoldReward = 400,
             RequiredLevel = 15,
-            ItemRewards = [new ItemReward(29, 1)]
+            ItemRewards = [new ItemReward(Items.WarlordsHelm, 1)]
         });
     }
 

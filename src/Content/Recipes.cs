@@ -21,7 +21,7 @@ public sealed record RecipeDef
     /// <summary>Usually a single output item.</summary>
     public ushort ResultItemId { get; init; }
     /// <summary>
-    /// Output stack size per craft, e.g. craft_elixir_batch turns 2 of item 14 into 3 of item 10.
+    /// Output stack size per craft, e.g. craft_elixir_batch turns 2 Spirit Dust into 3 Minor Elixirs.
     /// </summary>
     public int ResultCount { get; init; } = 1;
     /// <summary>Minimum character level to use this recipe.</summary>
@@ -44,52 +44,52 @@ public static class Recipes
         Add(new RecipeDef
         {
             Id = "craft_elixir_batch", Name = "Brew Minor Elixirs",
-            Ingredients = [new Ingredient(14, 2)],
-            ResultItemId = 10, ResultCount = 3,
+            Ingredients = [new Ingredient(Items.SpiritDust, 2)],
+            ResultItemId = Items.MinorElixir, ResultCount = 3,
             RequiredLevel = 1
         });
         Add(new RecipeDef
         {
             Id = "craft_iron_dagger",
             Name = "Forge a Worked Iron Dagger",
-            Ingredients = [new Ingredient(13, 3), new Ingredient(15, 1)],
-            ResultItemId = 16, ResultCount = 1,
+            Ingredients = [new Ingredient(Items.IronOre, 3), new Ingredient(Items.Herb, 1)],
+            ResultItemId = Items.WorkedIronDagger, ResultCount = 1,
             RequiredLevel = 4
         });
         Add(new RecipeDef
         {
             Id = "craft_greater_elixir", Name = "Brew Greater Elixirs",
-            Ingredients = [new Ingredient(15, 2), new Ingredient(14, 1)],
-            ResultItemId = 17, ResultCount = 2,
+            Ingredients = [new Ingredient(Items.Herb, 2), new Ingredient(Items.SpiritDust, 1)],
+            ResultItemId = Items.GreaterElixir, ResultCount = 2,
             RequiredLevel = 5
         });
-        // Ids 10 and 15 appear in several recipes, so two recipes can share an output or an input.
+        // MinorElixir and Herb appear in several recipes, so two recipes can share an output or an input.
         Add(new RecipeDef
         {
             Id = "craft_leather_vest", Name = "Stitch a Leather Vest",
-            Ingredients = [new Ingredient(30, 5)],
-            ResultItemId = 4, ResultCount = 1,
+            Ingredients = [new Ingredient(Items.RoughHide, 5)],
+            ResultItemId = Items.LeatherVest, ResultCount = 1,
             RequiredLevel = 2
         });
         Add(new RecipeDef
         {
             Id = "craft_travel_boots", Name = "Make Travel Boots",
-            Ingredients = [new Ingredient(30, 3), new Ingredient(31, 4)],
-            ResultItemId = 6, ResultCount = 1,
+            Ingredients = [new Ingredient(Items.RoughHide, 3), new Ingredient(Items.Feather, 4)],
+            ResultItemId = Items.TravelBoots, ResultCount = 1,
             RequiredLevel = 3
         });
         Add(new RecipeDef
         {
             Id = "craft_gel_tonic", Name = "Brew Gel Tonics",
-            Ingredients = [new Ingredient(32, 2), new Ingredient(15, 1)],
-            ResultItemId = 10, ResultCount = 2,
+            Ingredients = [new Ingredient(Items.SlimeGel, 2), new Ingredient(Items.Herb, 1)],
+            ResultItemId = Items.MinorElixir, ResultCount = 2,
             RequiredLevel = 1
         });
         Add(new RecipeDef
         {
             Id = "craft_spirit_ward", Name = "Bind a Spirit Ward Charm",
-            Ingredients = [new Ingredient(14, 3)],
-            ResultItemId = 18, ResultCount = 1,
+            Ingredients = [new Ingredient(Items.SpiritDust, 3)],
+            ResultItemId = Items.SpiritWardCharm, ResultCount = 1,
             RequiredLevel = 6
         });
     }

@@ -38,21 +38,21 @@ public static class Resources
         {
             Key = "iron_vein", DisplayName = "Iron Vein",
             Element = WuxingElementId.Metal,
-            YieldItemId = 13, YieldMin = 1, YieldMax = 2,
+            YieldItemId = Items.IronOre, YieldMin = 1, YieldMax = 2,
             RespawnMin = 25f, RespawnMax = 40f,
         });
         Add(new ResourceNodeDef
         {
             Key = "herb_patch", DisplayName = "Herb Patch",
             Element = WuxingElementId.Wood,
-            YieldItemId = 15, YieldMin = 1, YieldMax = 3,
+            YieldItemId = Items.Herb, YieldMin = 1, YieldMax = 3,
             RespawnMin = 20f, RespawnMax = 35f,
         });
         Add(new ResourceNodeDef
         {
             Key = "spirit_well", DisplayName = "Spirit Well",
             Element = WuxingElementId.Water,
-            YieldItemId = 14, YieldMin = 1, YieldMax = 2,
+            YieldItemId = Items.SpiritDust, YieldMin = 1, YieldMax = 2,
             RespawnMin = 40f, RespawnMax = 60f,
         });
     }

@@ -22,12 +22,12 @@ public static class Shops
         Add(new ShopDef
         {
             Id = "general_store", Name = "General Store",
-            ItemIds = new ushort[] { 10, 11, 1, 2, 3, 4, 5, 6 },  // bonfire, stew, health potion, 4 scroll recipes, arrows
+            ItemIds = new ushort[] { Items.MinorElixir, Items.ManaDraught, Items.IronSword, Items.HuntersBow, Items.ApprenticeStaff, Items.LeatherVest, Items.IronHelm, Items.TravelBoots },
         });
         Add(new ShopDef
         {
             Id = "blacksmith", Name = "Blacksmith",
-            ItemIds = new ushort[] { 8, 9, 16, 7, 18 },           // iron_sword, book_of_threats, bow, tattered_hood, frost_charm
+            ItemIds = new ushort[] { Items.BanditDagger, Items.OrcishPlate, Items.WorkedIronDagger, Items.JadeAmulet, Items.SpiritWardCharm },
             BuyMultiplier = 2.2f,
         });
     }

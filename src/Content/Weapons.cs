@@ -1,4 +1,5 @@
 using Cross_platform.Shared.Enums;
+using Cross_platform.Sim.Abilities;
 
 namespace Cross_platform.Sim.Content;
 
@@ -102,17 +103,17 @@ public static class Items
     /// </summary>
     static Items()
     {
-        // The BasicAttack values (10, 1, 30, 40, 110, 111) are ability ids, not damage. Weapons of
-        // one kind here share an id: all daggers use 110, and the axe and greatsword both use 111.
+        // The BasicAttack values are ability ids, not damage. Weapons of one kind here share an id:
+        // all daggers use Stab, and the axe and greatsword both use HeavyCleave.
         Add(new ItemDef { Id = IronSword, Key = "iron_sword", DisplayName = "Iron Sword", Kind = ItemKind.Equipment,
-            Weapon = WeaponKind.Sword, BasicAttack = 10, Slot = EquipmentSlot.MainHand, AttackDamage = 8, GoldValue = 20 });
+            Weapon = WeaponKind.Sword, BasicAttack = AbilityDefs.Slash, Slot = EquipmentSlot.MainHand, AttackDamage = 8, GoldValue = 20 });
         // The display name says bow, but the weapon kind is Crossbow; code that branches on
         // WeaponKind treats it as a crossbow.
         Add(new ItemDef { Id = HuntersBow, Key = "hunters_bow", DisplayName = "Hunter's Bow", Kind = ItemKind.Equipment,
-            Weapon = WeaponKind.Crossbow, BasicAttack = 1, Slot = EquipmentSlot.MainHand,
+            Weapon = WeaponKind.Crossbow, BasicAttack = AbilityDefs.Attack, Slot = EquipmentSlot.MainHand,
             AttackDamage = 6, MoveSpeedBonus = 0.02f, GoldValue = 20 });
         Add(new ItemDef { Id = ApprenticeStaff, Key = "apprentice_staff", DisplayName = "Apprentice Staff", Kind = ItemKind.Equipment,
-            Weapon = WeaponKind.Staff, BasicAttack = 30, Slot = EquipmentSlot.MainHand,
+            Weapon = WeaponKind.Staff, BasicAttack = AbilityDefs.ArcaneMissile, Slot = EquipmentSlot.MainHand,
             AttackDamage = 4, MaxManaBonus = 15, GoldValue = 20 });
         Add(new ItemDef { Id = LeatherVest, Key = "leather_vest", DisplayName = "Leather Vest", Kind = ItemKind.Equipment,
             Slot = EquipmentSlot.Chest, Armor = 5, MaxHealthBonus = 15, GoldValue = 15 });
@@ -124,13 +125,13 @@ public static class Items
             Slot = EquipmentSlot.Accessory, Rarity = ItemRarity.Uncommon, Element = WuxingElementId.Wood,
             MaxHealthBonus = 10, ManaRegen = 1, RequiredLevel = 5, GoldValue = 60 });
         Add(new ItemDef { Id = BanditDagger, Key = "bandit_dagger", DisplayName = "Bandit's Dagger", Kind = ItemKind.Equipment,
-            Weapon = WeaponKind.Dagger, BasicAttack = 110, Slot = EquipmentSlot.MainHand,
+            Weapon = WeaponKind.Dagger, BasicAttack = AbilityDefs.Stab, Slot = EquipmentSlot.MainHand,
             Rarity = ItemRarity.Uncommon, AttackDamage = 10, CritChance = 0.08f, RequiredLevel = 6, GoldValue = 80 });
         Add(new ItemDef { Id = OrcishPlate, Key = "orcish_plate", DisplayName = "Orcish Plate", Kind = ItemKind.Equipment,
             Slot = EquipmentSlot.Chest, Rarity = ItemRarity.Rare, Armor = 12, MaxHealthBonus = 30, RequiredLevel = 8, GoldValue = 150 });
         // Warden set
         Add(new ItemDef { Id = WardenBonecleaver, Key = "warden_bonecleaver", DisplayName = "Warden's Bonecleaver", Kind = ItemKind.Equipment,
-            Weapon = WeaponKind.Axe, BasicAttack = 111, Slot = EquipmentSlot.MainHand, Rarity = ItemRarity.Rare,
+            Weapon = WeaponKind.Axe, BasicAttack = AbilityDefs.HeavyCleave, Slot = EquipmentSlot.MainHand, Rarity = ItemRarity.Rare,
             AttackDamage = 18, CritChance = 0.05f, RequiredLevel = 10, GoldValue = 220 });
         Add(new ItemDef { Id = WardenRibcage, Key = "warden_ribcage", DisplayName = "Warden's Ribcage", Kind = ItemKind.Equipment,
             Slot = EquipmentSlot.Chest, Rarity = ItemRarity.Rare, Armor = 14, MaxHealthBonus = 60, RequiredLevel = 10, GoldValue = 220 });
@@ -139,7 +140,7 @@ public static class Items
             Slot = EquipmentSlot.Head, Rarity = ItemRarity.Epic, Armor = 10, MaxManaBonus = 60, ManaRegen = 2, RequiredLevel = 12, GoldValue = 480,
             Element = WuxingElementId.Water });
         Add(new ItemDef { Id = TidecallerStaff, Key = "tidecaller_staff", DisplayName = "Tidecaller Staff", Kind = ItemKind.Equipment,
-            Weapon = WeaponKind.Staff, BasicAttack = 40, Slot = EquipmentSlot.MainHand, Rarity = ItemRarity.Epic,
+            Weapon = WeaponKind.Staff, BasicAttack = AbilityDefs.WaterBolt, Slot = EquipmentSlot.MainHand, Rarity = ItemRarity.Epic,
             AttackDamage = 20, MaxManaBonus = 80, RequiredLevel = 12, GoldValue = 520, Element = WuxingElementId.Water });
         Add(new ItemDef { Id = PearlOfTheDeep, Key = "pearl_of_the_deep", DisplayName = "Pearl of the Deep", Kind = ItemKind.Equipment,
             Slot = EquipmentSlot.Accessory, Rarity = ItemRarity.Epic, MaxHealthBonus = 80, HealthRegen = 3, RequiredLevel = 12, GoldValue = 500,
@@ -147,9 +148,9 @@ public static class Items
         // Raw fire material + Fire set.
         Add(new ItemDef { Id = EmberCore, Key = "ember_core", DisplayName = "Ember Core", Kind = ItemKind.Material, MaxStack = 20, GoldValue = 8, Element = WuxingElementId.Fire });
         Add(new ItemDef { Id = DrakescaleBoots, Key = "drakescale_boots", DisplayName = "Drakescale Boots", Kind = ItemKind.Equipment, Slot = EquipmentSlot.Feet, Rarity = ItemRarity.Rare, Armor = 8, MoveSpeedBonus = 0.06f, RequiredLevel = 12, GoldValue = 200, Element = WuxingElementId.Fire });
-        // This greatsword shares BasicAttack 111 with the Warden's Bonecleaver axe, so both enable
-        // the same auto-attack.
-        Add(new ItemDef { Id = CinderforgedBlade, Key = "cinderforged_blade", DisplayName = "Cinderforged Blade", Kind = ItemKind.Equipment, Weapon = WeaponKind.Greatsword, BasicAttack = 111, Slot = EquipmentSlot.MainHand, Rarity = ItemRarity.Rare, AttackDamage = 22, CritChance = 0.06f, RequiredLevel = 13, GoldValue = 260, Element = WuxingElementId.Fire });
+        // This greatsword shares HeavyCleave with the Warden's Bonecleaver axe, so both enable the
+        // same auto-attack.
+        Add(new ItemDef { Id = CinderforgedBlade, Key = "cinderforged_blade", DisplayName = "Cinderforged Blade", Kind = ItemKind.Equipment, Weapon = WeaponKind.Greatsword, BasicAttack = AbilityDefs.HeavyCleave, Slot = EquipmentSlot.MainHand, Rarity = ItemRarity.Rare, AttackDamage = 22, CritChance = 0.06f, RequiredLevel = 13, GoldValue = 260, Element = WuxingElementId.Fire });
         Add(new ItemDef { Id = MagmaPlate, Key = "magma_plate", DisplayName = "Magma Plate", Kind = ItemKind.Equipment, Slot = EquipmentSlot.Chest, Rarity = ItemRarity.Rare, Armor = 18, MaxHealthBonus = 80, RequiredLevel = 14, GoldValue = 280, Element = WuxingElementId.Fire });
         // This is the only armour piece here that also adds AttackDamage.
         Add(new ItemDef { Id = WarlordsHelm, Key = "warlords_helm", DisplayName = "Warlord's Helm", Kind = ItemKind.Equipment, Slot = EquipmentSlot.Head, Rarity = ItemRarity.Epic, Armor = 14, MaxHealthBonus = 60, AttackDamage = 6, RequiredLevel = 15, GoldValue = 520, Element = WuxingElementId.Fire });
@@ -168,7 +169,7 @@ public static class Items
         // This is registered after the loot materials, but its id (16) sits in the block of
         // material ids.
         Add(new ItemDef { Id = WorkedIronDagger, Key = "worked_iron_dagger", DisplayName = "Worked Iron Dagger", Kind = ItemKind.Equipment,
-            Weapon = WeaponKind.Dagger, BasicAttack = 110, Slot = EquipmentSlot.MainHand,
+            Weapon = WeaponKind.Dagger, BasicAttack = AbilityDefs.Stab, Slot = EquipmentSlot.MainHand,
             Rarity = ItemRarity.Uncommon, Element = WuxingElementId.Metal, AttackDamage = 9, GoldValue = 40 });
         Add(new ItemDef { Id = GreaterElixir, Key = "greater_elixir", DisplayName = "Greater Elixir", Kind = ItemKind.Consumable,
             MaxStack = 10, HealFraction = 0.65f, GoldValue = 10 });
@@ -176,7 +177,7 @@ public static class Items
             Slot = EquipmentSlot.Accessory, Rarity = ItemRarity.Uncommon, Element = WuxingElementId.Water,
             Armor = 3, ManaRegen = 2, RequiredLevel = 6, GoldValue = 70 });
         Add(new ItemDef { Id = VampiricFang, Key = "vampiric_fang", DisplayName = "Vampiric Fang", Kind = ItemKind.Equipment,
-            Weapon = WeaponKind.Dagger, BasicAttack = 110, Slot = EquipmentSlot.MainHand,
+            Weapon = WeaponKind.Dagger, BasicAttack = AbilityDefs.Stab, Slot = EquipmentSlot.MainHand,
             Rarity = ItemRarity.Epic, Element = WuxingElementId.Water, AttackDamage = 14, CritChance = 0.10f,
             RequiredLevel = 10, GoldValue = 220 });
     }
