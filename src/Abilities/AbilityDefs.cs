@@ -99,8 +99,7 @@ public static class AbilityDefs
     public const ushort HeavyCleave = 111;
 
     /// <summary>
-    /// Several definitions use this constant as a slow, root or cooldown duration, so changing it
-    /// changes all of them together.
+    /// How far above and below its centre an area hit reaches, in metres.
     /// </summary>
     public const float AoeHeightBand = 1.5f;
 
@@ -145,13 +144,11 @@ public static class AbilityDefs
             CastPoint = 0.2f, Backswing = 0.2f, Cooldown = 3f, ManaCost = 15f, Range = 16f, Damage = 30f,
             Projectile = new ProjectileDef(ProjectileKind.Linear, 24f, 0.3f, 16f),
         });
-        // The slow lasts AoeHeightBand seconds, which is 1.5, and changes if that constant is
-        // edited.
         Add(new AbilityDef
         {
             Id = EarthWave, Name = "Earth Wave", Targeting = Targeting.Skillshot,
             CastPoint = 0.25f, Backswing = 0.3f, Cooldown = 6f, ManaCost = 25f, Range = 14f, Radius = 0.9f,
-            Damage = 25f, SlowFactor = 0.6f, SlowDuration = AoeHeightBand,
+            Damage = 25f, SlowFactor = 0.6f, SlowDuration = 1.5f,
             Projectile = new ProjectileDef(ProjectileKind.GroundWave, 11f, 0.9f, 14f),
         });
         // A delayed blast with speed 0. It lands 0.8 s after the cast point, and its radius of 3
@@ -203,13 +200,12 @@ public static class AbilityDefs
             CastPoint = 0.2f, Backswing = 0.3f, Cooldown = 9f, ManaCost = 20f, Range = 1.8f, Damage = 15f,
             OnHit = new[] { new StatusApp(StatusType.Stun, 1.2f) },
         });
-        // The slow duration comes from AoeHeightBand, which is 1.5 s, at a factor of 0.6.
         Add(new AbilityDef
         {
             Id = Leap, Name = "Leap", Targeting = Targeting.Point, Effect = AbilityEffect.Leap,
             CastPoint = 0f, Backswing = 0.2f, Cooldown = 12f, ManaCost = 25f,
             Range = 6f, Radius = 2.5f, TravelTime = 0.4f, MaxRise = 3f, Damage = 30f,
-            OnHit = new[] { new StatusApp(StatusType.Slow, AoeHeightBand, 0.6f) },
+            OnHit = new[] { new StatusApp(StatusType.Slow, 1.5f, 0.6f) },
         });
         Add(new AbilityDef
         {
@@ -239,7 +235,7 @@ public static class AbilityDefs
         {
             Id = RainOfArrows, Name = "Rain of Arrows", Targeting = Targeting.Point,
             CastPoint = 0.3f, Backswing = 0.3f, Cooldown = 10f, ManaCost = 35f, Range = 12f, Radius = 3f,
-            Delay = 0.9f, Damage = 35f, SlowFactor = 0.7f, SlowDuration = AoeHeightBand,
+            Delay = 0.9f, Damage = 35f, SlowFactor = 0.7f, SlowDuration = 1.5f,
             Projectile = new ProjectileDef(ProjectileKind.DelayedBlast, 0f, 3f),
         });
         Add(new AbilityDef
@@ -269,12 +265,11 @@ public static class AbilityDefs
             CastPoint = 0.35f, Backswing = 0.25f, Cooldown = 6f, ManaCost = 30f, Range = 15f, Radius = 2.5f, Damage = 45f,
             Projectile = new ProjectileDef(ProjectileKind.Linear, 18f, 0.4f, 15f, ExplodeRadius: 2.5f),
         });
-        // The root lasts AoeHeightBand seconds, which is 1.5.
         Add(new AbilityDef
         {
             Id = FrostNova, Name = "Frost Nova", Targeting = Targeting.Self,
             CastPoint = 0.2f, Backswing = 0.3f, Cooldown = 12f, ManaCost = 35f, Radius = 4.5f, Damage = 20f,
-            OnHit = new[] { new StatusApp(StatusType.Root, AoeHeightBand) },
+            OnHit = new[] { new StatusApp(StatusType.Root, 1.5f) },
         });
         // In this StatusApp the third value, 90, goes with a Shield status.
         Add(new AbilityDef
@@ -548,14 +543,12 @@ public static class AbilityDefs
         {
             Id = GolemSlam, Name = "Magma Slam", Targeting = Targeting.Unit, IsAttack = true,
             CastPoint = 0.75f, Backswing = 0.5f, Cooldown = 2.3f, Range = 1f, Damage = 32f,
-            SlowFactor = 0.6f, SlowDuration = AoeHeightBand,
+            SlowFactor = 0.6f, SlowDuration = 1.5f,
         });
-        // The cooldown reuses AoeHeightBand, so this bite's cooldown of 1.5 s changes if that
-        // constant changes.
         Add(new AbilityDef
         {
             Id = DrakeBite, Name = "Drake Bite", Targeting = Targeting.Unit, IsAttack = true,
-            CastPoint = 0.45f, Backswing = 0.35f, Cooldown = AoeHeightBand, Range = 1f, Damage = 22f,
+            CastPoint = 0.45f, Backswing = 0.35f, Cooldown = 1.5f, Range = 1f, Damage = 22f,
         });
         Add(new AbilityDef
         {

@@ -178,7 +178,7 @@ public sealed partial class SimWorld
             var stunned = Statuses.Stunned(e.StatusUntil, Tick);
             var dashing = e.Dash.Active;
 
-            if (input.ItemSlot != 0)
+            if (input.ItemSlot != InputCmd.NoItem)
             {
                 TryUsePotion(e, input.ItemSlot);
             }
@@ -225,7 +225,7 @@ public sealed partial class SimWorld
                 }
 
                 // Slots 0 to 5 are real casts; 255 means none this tick.
-                if (input.CastSlot < 6)
+                if (input.CastSlot < Entity.SlotCount)
                 {
                     Fail(e, e.Abilities[input.CastSlot], CastFailReason.Stunned);
                 }
@@ -233,7 +233,7 @@ public sealed partial class SimWorld
                 continue;
             }
 
-            if (input.CastSlot < 6)
+            if (input.CastSlot < Entity.SlotCount)
             {
                 if (dashing)
                 {
@@ -825,9 +825,8 @@ public sealed partial class SimWorld
     private Entity FirstHostileInContact(Entity e)
     {
         Entity first = null;
-        // 1.1 is the contact distance, the same value as ChargeContact. Equal distances favour the
-        // later entity because of the <= comparison.
-        var firstDistance = 1.1f;
+        // Equal distances favour the later entity because of the <= comparison.
+        var firstDistance = ChargeContact;
         foreach (var other in _entities)
         {
             if (other == e || !IsHostile(e, other) || other.Kind == EntityKind.Npc || !BodiesOverlapVertically(e.Position, other.Position))
@@ -1016,7 +1015,7 @@ public sealed partial class SimWorld
         var feetY = t.Position.Y;
         // Vertically, the feet must be at most 1.5 m above the centre and the head no more than
         // 1.5 m below it.
-        return !(feetY > center.Y + 1.5f) && !(feetY + UnitHeight < center.Y - 1.5f);
+        return !(feetY > center.Y + AbilityDefs.AoeHeightBand) && !(feetY + UnitHeight < center.Y - AbilityDefs.AoeHeightBand);
     }
 
     public void ApplyStatus(Entity source, Entity target, StatusApp s, ushort ability = 0)
@@ -1036,7 +1035,7 @@ public sealed partial class SimWorld
         var index = (int)s.Type;
         // Durations of 1e6 seconds or more never expire. Anything shorter lasts at least one tick,
         // even when it converts to zero ticks.
-        var until = s.Duration >= 1e6f ? int.MaxValue : Tick + Math.Max(1, SimConfig.Ticks(s.Duration));
+        var until = s.Duration >= 1e6f ? Statuses.Permanent : Tick + Math.Max(1, SimConfig.Ticks(s.Duration));
         var active = Tick < target.StatusUntil[index];
         var value = s.Value;
         if (active)
@@ -1261,13 +1260,13 @@ public sealed partial class SimWorld
             }
 
             // The regen fields are per second; each tick adds 1/30 of them.
-            e.Hp = MathF.Min(e.MaxHp, e.Hp + (e.HpRegen * (1f / 30f)));
-            e.Mana = MathF.Min(e.MaxMana, e.Mana + (e.ManaRegen * (1f / 30f)));
+            e.Hp = MathF.Min(e.MaxHp, e.Hp + (e.HpRegen * SimConfig.Dt));
+            e.Mana = MathF.Min(e.MaxMana, e.Mana + (e.ManaRegen * SimConfig.Dt));
             // The pulse deals 3.5% of max health, about every third of a second while grounded on
             // lava.
             if (Tick % LavaPulseTicks == 0 && OnLava(e))
             {
-                ApplyDamage(null, e, e.MaxHp * LavaFractionPerPulse, 99);
+                ApplyDamage(null, e, e.MaxHp * LavaFractionPerPulse, AbilityDefs.LavaBurn);
             }
         }
     }
@@ -1306,8 +1305,8 @@ public sealed partial class SimWorld
         {
             // On respawn, players get each potion count refilled to at least 3; larger stocks are
             // kept.
-            e.HealthPotions = Math.Max(e.HealthPotions, 3);
-            e.ManaPotions = Math.Max(e.ManaPotions, 3);
+            e.HealthPotions = Math.Max(e.HealthPotions, Progression.RespawnPotions);
+            e.ManaPotions = Math.Max(e.ManaPotions, Progression.RespawnPotions);
         }
 
         Events.Add(new SimEvent { Type = SimEventType.Respawned, Tick = Tick, A = e.Id, Position = at });
@@ -1340,9 +1339,9 @@ public sealed partial class SimWorld
                 dead.PvpDeaths++;
                 killer.PvpKills++;
                 // A player kill always pays at least 10 gold. The killer's own bounty grows by 15.
-                var bounty = Math.Max(dead.Bounty, 10);
+                var bounty = Math.Max(dead.Bounty, Progression.MinPvpBountyReward);
                 dead.Bounty = 0;
-                killer.Bounty += 15;
+                killer.Bounty += Progression.BountyPerKill;
                 GrantGold(killer, bounty, dead.Id);
             }
 
@@ -1541,7 +1540,7 @@ public sealed partial class SimWorld
             && m.Brain == null
             && m.PartyId == contributor.PartyId
             && !m.Dead
-            && (m == contributor || HorizontalDistance(m.Position, dead.Position) <= 30f);
+            && (m == contributor || HorizontalDistance(m.Position, dead.Position) <= Progression.PartyShareRange);
     }
 
     private void AddXpShare(Entity who, float xp)
@@ -1561,7 +1560,7 @@ public sealed partial class SimWorld
     public void GrantXp(Entity e, int amount, uint source = 0u)
     {
         // Level 20 is the cap: no xp is gained there.
-        if (amount <= 0 || e.Level >= 20)
+        if (amount <= 0 || e.Level >= Progression.MaxLevel)
         {
             return;
         }
@@ -1571,7 +1570,7 @@ public sealed partial class SimWorld
 
         // One large grant can raise several levels. Each level's cost is paid from Xp, and health
         // and mana are refilled.
-        while (e.Level < 20 && e.Xp >= Progression.XpToNext(e.Level))
+        while (e.Level < Progression.MaxLevel && e.Xp >= Progression.XpToNext(e.Level))
         {
             e.Xp -= Progression.XpToNext(e.Level);
             Archetypes.ApplyLevel(e, e.Level + 1);
@@ -1586,7 +1585,7 @@ public sealed partial class SimWorld
         }
 
         // At the cap, leftover xp is dropped.
-        if (e.Level >= 20)
+        if (e.Level >= Progression.MaxLevel)
         {
             e.Xp = 0;
         }
@@ -1689,11 +1688,10 @@ public sealed partial class SimWorld
         // One-shot inputs are consumed each tick.
         foreach (var e in _entities)
         {
-            // 255 marks no cast and 0 no item. Move and the target persist until the next
-            // SetInput.
+            // Move and the target persist until the next SetInput.
             e.Input.Buttons = InputButtons.None;
-            e.Input.CastSlot = 255;
-            e.Input.ItemSlot = 0;
+            e.Input.CastSlot = InputCmd.NoCast;
+            e.Input.ItemSlot = InputCmd.NoItem;
         }
     }
 
@@ -2169,8 +2167,7 @@ public sealed partial class SimWorld
 
         if (builtIn > 0)
         {
-            // The built-in potion restores 40% of the maximum.
-            Consider(0, max * 0.4f);
+            Consider(0, max * (mana ? Progression.ManaPotionFraction : Progression.HealthPotionFraction));
         }
 
         foreach (var stack in e.Inventory)
@@ -2215,10 +2212,10 @@ public sealed partial class SimWorld
         var archetype = Archetypes.Get(e.Archetype);
         if (archetype is not null && archetype.IsPlayerClass && archetype.Abilities.Length != 0)
         {
-            // Equipment slot 0 supplies the basic attack; without a weapon ability, the class
-            // default returns.
-            var basicAttack = Items.Get(e.Equipment[0])?.BasicAttack ?? (ushort)0;
-            e.Abilities[0] = basicAttack != 0 ? basicAttack : archetype.Abilities[0];
+            // The main hand supplies the basic attack; without a weapon ability, the class default
+            // returns.
+            var basicAttack = Items.Get(e.Equipment[(int)EquipmentSlot.MainHand])?.BasicAttack ?? AbilityDefs.None;
+            e.Abilities[0] = basicAttack != AbilityDefs.None ? basicAttack : archetype.Abilities[0];
         }
 
         // Level stats are reapplied so the new equipment totals take effect.
@@ -2313,8 +2310,7 @@ public sealed partial class SimWorld
     public PassiveError AllocatePassive(Entity e, PassiveStat stat, int points = 1)
     {
         var index = (int)stat;
-        // Only stats 0 to 3 exist.
-        if (index < 0 || index >= 4 || points <= 0)
+        if (index < 0 || index >= Entity.PassiveStatCount || points <= 0)
         {
             return PassiveError.InvalidStat;
         }
@@ -2332,10 +2328,10 @@ public sealed partial class SimWorld
 
     public static void RecomputePassives(Entity e)
     {
-        e.PassiveMaxHpBonus = e.PassiveAllocation[0] * 8f;
-        e.PassiveMaxManaBonus = e.PassiveAllocation[1] * 6f;
-        e.PassiveAttackDamageBonus = e.PassiveAllocation[2] * 0.8f;
-        e.PassiveArmorBonus = e.PassiveAllocation[3] * 1f;
+        e.PassiveMaxHpBonus = e.PassiveAllocation[(int)PassiveStat.Vitality] * Progression.VitalityHpPerPoint;
+        e.PassiveMaxManaBonus = e.PassiveAllocation[(int)PassiveStat.Wisdom] * Progression.WisdomManaPerPoint;
+        e.PassiveAttackDamageBonus = e.PassiveAllocation[(int)PassiveStat.Might] * Progression.MightDamagePerPoint;
+        e.PassiveArmorBonus = e.PassiveAllocation[(int)PassiveStat.Fortitude] * Progression.FortitudeArmorPerPoint;
         Archetypes.ApplyLevel(e, e.Level);
     }
 
@@ -2944,7 +2940,7 @@ public sealed partial class SimWorld
         var aimPoint = target.Position + new Vector3(0f, ChestHeight, 0f);
         var toTarget = aimPoint - p.Position;
         var distance = toTarget.Length();
-        var step = p.Speed * (1f / 30f);
+        var step = p.Speed * SimConfig.Dt;
         // The projectile arrives when it is within one step plus 0.225 m of the target's chest, so
         // fast projectiles do not overshoot and orbit.
         if (distance <= step + 0.225f)
@@ -2970,7 +2966,7 @@ public sealed partial class SimWorld
     private void StepLinear(Projectile p, Entity owner, AbilityDef def)
     {
         // The step is clamped to the remaining range, so the last step ends exactly at MaxRange.
-        var step = MathF.Min(p.Speed * (1f / 30f), p.MaxRange - p.Traveled);
+        var step = MathF.Min(p.Speed * SimConfig.Dt, p.MaxRange - p.Traveled);
         var start = p.Position;
         var end = start + (p.Direction * step);
         var pd = def.Projectile;
@@ -3087,7 +3083,7 @@ public sealed partial class SimWorld
     /// </summary>
     private void StepWave(Projectile p, Entity owner, AbilityDef def)
     {
-        var step = MathF.Min(p.Speed * (1f / 30f), p.MaxRange - p.Traveled);
+        var step = MathF.Min(p.Speed * SimConfig.Dt, p.MaxRange - p.Traveled);
         var start = p.Position;
         var end = start + (p.Direction * step);
         // The wall test is cast 0.55 m above the ground. Lower bumps are handled by the ground
