@@ -50,10 +50,10 @@ public sealed class IdleBrain : IBrain
             : self.HomeYaw;
         var facing = self.Yaw;
         // IEEERemainder wraps the difference into -π..π so the turn goes the short way round.
-        var d2 = MathF.IEEERemainder(desired - facing, MathF.Tau);
+        var delta = MathF.IEEERemainder(desired - facing, MathF.Tau);
         // A step of 4 rad/s over a 1/30 second tick is about 0.133 radians.
-        const float stop = TurnRate * (1f / 30f);
-        self.Yaw = MathF.Abs(d2) <= stop ? desired : facing + MathF.Sign(d2) * stop;
+        const float stop = TurnRate * SimConfig.Dt;
+        self.Yaw = MathF.Abs(delta) <= stop ? desired : facing + MathF.Sign(delta) * stop;
     }
 }
 

@@ -54,7 +54,7 @@ public sealed partial class SimWorld
         Events.Add(new SimEvent
         {
             Type = SimEventType.PotionUsed, Tick = Tick, A = e.Id, Ability = (ushort)(PotionAbilityBase + slot),
-            Reason = mana ? (byte)2 : (byte)1,
+            Reason = mana ? InputCmd.ManaPotion : InputCmd.HealthPotion,
             Value = gained,
             Position = e.Position
         });

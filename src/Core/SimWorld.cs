@@ -2114,7 +2114,7 @@ public sealed partial class SimWorld
         Events.Add(new SimEvent
         {
             Type = SimEventType.PotionUsed, Tick = Tick, A = e.Id, Ability = itemId,
-            Reason = manaOnly ? (byte)2 : (byte)1,
+            Reason = manaOnly ? InputCmd.ManaPotion : InputCmd.HealthPotion,
             Value = manaOnly ? e.Mana - manaBefore : e.Hp - hpBefore,
             Position = e.Position
         });

@@ -129,8 +129,8 @@ public static class ProvingGrounds
 
         mesh.AddBox(new Vector3(PlateauX0, 0, PlateauZ0), new Vector3(PlateauX1, PlateauHeight, PlateauZ1), SurfaceType.Stone, SurfaceType.Stone, false);
         // The ramp runs from X 48 up to the plateau edge at 60. That gives a 3 m rise over 12 m,
-        // about 14°. Its start X reuses the ChunkSize value.
-        mesh.AddRamp(ChunkSize, 64f, PlateauX0, 68f, 0f, PlateauHeight, new Vector2(1, 0), SurfaceType.Dirt, SurfaceType.Stone);
+        // about 14°.
+        mesh.AddRamp(48f, 64f, PlateauX0, 68f, 0f, PlateauHeight, new Vector2(1, 0), SurfaceType.Dirt, SurfaceType.Stone);
         for (var i = 0; i < 3; i++)
         {
             // The heights go 2.25, 1.5, 0.75 at Z 72, 74, 76, so the steps come down from the
@@ -150,16 +150,16 @@ public static class ProvingGrounds
         var a = ArenaCenter;
         // Each arena wall is 0.4 thick and 0.6 high. It leaves a 3 m opening centred on every
         // side, from -1.5 to +1.5 about the centre.
-        mesh.AddBox(new Vector3(a.X - 8f, 0, a.Z - 8f), new Vector3(a.X - 1.5f, 0.6f, a.Z - 8f + 0.4f), SurfaceType.Stone, SurfaceType.Stone, false);
-        mesh.AddBox(new Vector3(a.X + 1.5f, 0, a.Z - 8f), new Vector3(a.X + 8f, 0.6f, a.Z - 8f + 0.4f), SurfaceType.Stone, SurfaceType.Stone, false);
-        mesh.AddBox(new Vector3(a.X - 8f, 0, a.Z + 8f - 0.4f), new Vector3(a.X - 1.5f, 0.6f, a.Z + 8f), SurfaceType.Stone, SurfaceType.Stone, false);
-        mesh.AddBox(new Vector3(a.X + 1.5f, 0, a.Z + 8f - 0.4f), new Vector3(a.X + 8f, 0.6f, a.Z + 8f), SurfaceType.Stone, SurfaceType.Stone, false);
+        mesh.AddBox(new Vector3(a.X - ArenaHalf, 0, a.Z - ArenaHalf), new Vector3(a.X - 1.5f, 0.6f, a.Z - ArenaHalf + 0.4f), SurfaceType.Stone, SurfaceType.Stone, false);
+        mesh.AddBox(new Vector3(a.X + 1.5f, 0, a.Z - ArenaHalf), new Vector3(a.X + ArenaHalf, 0.6f, a.Z - ArenaHalf + 0.4f), SurfaceType.Stone, SurfaceType.Stone, false);
+        mesh.AddBox(new Vector3(a.X - ArenaHalf, 0, a.Z + ArenaHalf - 0.4f), new Vector3(a.X - 1.5f, 0.6f, a.Z + ArenaHalf), SurfaceType.Stone, SurfaceType.Stone, false);
+        mesh.AddBox(new Vector3(a.X + 1.5f, 0, a.Z + ArenaHalf - 0.4f), new Vector3(a.X + ArenaHalf, 0.6f, a.Z + ArenaHalf), SurfaceType.Stone, SurfaceType.Stone, false);
         // The walls on the X sides are shortened by 0.4 at the corners so they do not overlap the
         // walls on the Z sides.
-        mesh.AddBox(new Vector3(a.X - 8f, 0, a.Z - 8f + 0.4f), new Vector3(a.X - 8f + 0.4f, 0.6f, a.Z - 1.5f), SurfaceType.Stone, SurfaceType.Stone, false);
-        mesh.AddBox(new Vector3(a.X - 8f, 0, a.Z + 1.5f), new Vector3(a.X - 8f + 0.4f, 0.6f, a.Z + 8f - 0.4f), SurfaceType.Stone, SurfaceType.Stone, false);
-        mesh.AddBox(new Vector3(a.X + 8f - 0.4f, 0, a.Z - 8f + 0.4f), new Vector3(a.X + 8f, 0.6f, a.Z - 1.5f), SurfaceType.Stone, SurfaceType.Stone, false);
-        mesh.AddBox(new Vector3(a.X + 8f - 0.4f, 0, a.Z + 1.5f), new Vector3(a.X + 8f, 0.6f, a.Z + 8f - 0.4f), SurfaceType.Stone, SurfaceType.Stone, false);
+        mesh.AddBox(new Vector3(a.X - ArenaHalf, 0, a.Z - ArenaHalf + 0.4f), new Vector3(a.X - ArenaHalf + 0.4f, 0.6f, a.Z - 1.5f), SurfaceType.Stone, SurfaceType.Stone, false);
+        mesh.AddBox(new Vector3(a.X - ArenaHalf, 0, a.Z + 1.5f), new Vector3(a.X - ArenaHalf + 0.4f, 0.6f, a.Z + ArenaHalf - 0.4f), SurfaceType.Stone, SurfaceType.Stone, false);
+        mesh.AddBox(new Vector3(a.X + ArenaHalf - 0.4f, 0, a.Z - ArenaHalf + 0.4f), new Vector3(a.X + ArenaHalf, 0.6f, a.Z - 1.5f), SurfaceType.Stone, SurfaceType.Stone, false);
+        mesh.AddBox(new Vector3(a.X + ArenaHalf - 0.4f, 0, a.Z + 1.5f), new Vector3(a.X + ArenaHalf, 0.6f, a.Z + ArenaHalf - 0.4f), SurfaceType.Stone, SurfaceType.Stone, false);
 
         return mesh;
     }
@@ -171,7 +171,7 @@ public static class ProvingGrounds
         var zones = new ZoneVolumes { Zones = { new ZoneVolume("spawn", ZoneKind.Safe, new Vector3(44, -5, 44), new Vector3(52, 20, 52)) } };
         var a = ArenaCenter;
         // The arena zone matches the outer footprint of the arena walls.
-        zones.Zones.Add(new ZoneVolume("arena", ZoneKind.PvpArena, new Vector3(a.X - 8f, -5, a.Z - 8f), new Vector3(a.X + 8f, 20, a.Z + 8f)));
+        zones.Zones.Add(new ZoneVolume("arena", ZoneKind.PvpArena, new Vector3(a.X - ArenaHalf, -5, a.Z - ArenaHalf), new Vector3(a.X + ArenaHalf, 20, a.Z + ArenaHalf)));
         return zones;
     }
 }

@@ -42,11 +42,11 @@ public sealed class Heightfield
         for (var iz = 0; iz < Cells; iz++)
             for (var ix = 0; ix < Cells; ix++)
             {
-                var dAB = MathF.Abs(this[ix, iz] - this[ix + 1, iz + 1]);  // A—D
+                var dAD = MathF.Abs(this[ix, iz] - this[ix + 1, iz + 1]);  // A—D
                 var dBC = MathF.Abs(this[ix + 1, iz] - this[ix, iz + 1]);  // B—C
                 // Ties (equal differences) go to the A,D split. Example: corners A=0,B=5,C=5,D=0
-                // give dAB=0 and dBC=0, so A,D is used.
-                _diagB[iz * Cells + ix] = dBC < dAB; // B,C diagonal
+                // give dAD=0 and dBC=0, so A,D is used.
+                _diagB[iz * Cells + ix] = dBC < dAD; // B,C diagonal
             }
     }
 

@@ -85,10 +85,10 @@ public static class SunkenCrypt
             world.Landmarks.Add(new Landmark(r.Name, Center(r), MathF.Max(r.X1 - r.X0, r.Z1 - r.Z0) * 0.5f));
 
         // Both exits lead back out to the Verdant Vale.
-        world.DungeonEntrances.Add(new DungeonEntranceSpawn("verdant_vale", EntryExit, 0, 5, true));
+        world.DungeonEntrances.Add(new DungeonEntranceSpawn(VerdantVale.MapName, EntryExit, 0, 5, true));
         // Both entrances target the same overworld map. One is at the entry steps, one inside the
         // throne chamber.
-        world.DungeonEntrances.Add(new DungeonEntranceSpawn("verdant_vale", ThroneExit, 0, 5, true));
+        world.DungeonEntrances.Add(new DungeonEntranceSpawn(VerdantVale.MapName, ThroneExit, 0, 5, true));
 
         // Spawns — hand-placed mobs.
         void S(string kind, float x, float z, float r, int o = 2, int lv = 7)

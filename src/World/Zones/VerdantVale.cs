@@ -721,7 +721,7 @@ public static class VerdantVale
             world.ResourceNodes.AddRange(_resourceNodes);
             AddLandmarks(world.Landmarks);
 
-            world.DungeonEntrances.Add(new DungeonEntranceSpawn("sunken_crypt", At(CryptEntrance), 6, 5, true));
+            world.DungeonEntrances.Add(new DungeonEntranceSpawn(SunkenCrypt.MapName, At(CryptEntrance), 6, 5, true));
             world.DungeonEntrances.Add(new DungeonEntranceSpawn("emberfall", At(EmberfallGate), 10, 5, false));
             // The arch is shifted half a metre diagonally and turned 45°, so it sits centred over
             // the entrance point.
