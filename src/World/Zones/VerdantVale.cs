@@ -420,7 +420,7 @@ public static class VerdantVale
         float d = Vector2.Distance(p, PondCenter);
         // The pond is fully deep within 8 m of its centre and fades to 0 at 12.5 m.
         float pond = d <= 8 ? 1f : 1f - Smooth((d - 8f) / 4.5f);
-        return MathF.Max(c, pond) * 1.0f;
+        return MathF.Max(c, pond);
     }
 
     /// <summary>A low-frequency warp so plan curves break into irregular lobes instead of clean shapes.</summary>
@@ -1884,7 +1884,7 @@ public static class VerdantVale
             float best = float.MaxValue;
             // The sweep leaves out the arc around angle 0 (east), where the pillar ring is open.
             // The crypt never blocks the way in.
-            for (float ang = 1.7278761f; ang < 5.4977875f; ang += 0.06f)
+            for (float ang = MathF.PI * 0.55f; ang < MathF.PI * 1.75f; ang += 0.06f)
             {
                 // Starts just outside the boss clearing, so the crypt's near face stays clear of
                 // it.
@@ -1911,23 +1911,21 @@ public static class VerdantVale
             // If no spot keeps every sample inside the top, no crypt is placed.
             if (best < 0f)
             {
-                var pos = bestPos;
-                var dir = bestDir;
                 // The crypt faces back toward the boss, and its door is on the side nearest the
                 // boss.
-                float yaw = YawFacing(-dir);
-                AddCentered("halloween/crypt", pos, yaw, cryptScale, ColliderShape.Box, 1f, MinGround(pos, reach) - 0.05f);
-                Block(pos, reach, reach);
+                float yaw = YawFacing(-bestDir);
+                AddCentered("halloween/crypt", bestPos, yaw, cryptScale, ColliderShape.Box, 1f, MinGround(bestPos, reach) - 0.05f);
+                Block(bestPos, reach, reach);
 
-                var door = pos - dir * (half.Y + 0.9f);
-                var side = new Vector2(-dir.Y, dir.X);
-                var front = pos - dir * (half.Y - 0.6f);
+                var door = bestPos - bestDir * (half.Y + 0.9f);
+                var side = new Vector2(-bestDir.Y, bestDir.X);
+                var front = bestPos - bestDir * (half.Y - 0.6f);
                 Add("halloween/shrine_candles", front + side * (half.X + 0.9f), yaw, Fit("halloween/shrine_candles", 1.5f), ColliderShape.Box);
                 Add("halloween/shrine_candles", front - side * (half.X + 0.9f), yaw, Fit("halloween/shrine_candles", 1.5f), ColliderShape.Box);
                 Add("halloween/skull_candle", door + side * 1.1f, yaw, Fit("halloween/skull_candle", 0.5f), ColliderShape.None);
                 Add("halloween/candle_triple", door - side * 1f, yaw, Fit("halloween/candle_triple", 0.45f), ColliderShape.None);
                 foreach (float s in new[] { -1f, 1f })
-                    TryTree(_rng.Pick(DeadTrees), pos + side * s * (half.X + 3f) + dir * 1.5f, false, 2f, true);
+                    TryTree(_rng.Pick(DeadTrees), bestPos + side * s * (half.X + 3f) + bestDir * 1.5f, false, 2f, true);
             }
 
             // A ring of pillars around the boss, open to the east.
@@ -2013,7 +2011,7 @@ public static class VerdantVale
             float gateAngle = gate < 0f ? gate + MathF.Tau : gate;
             // Each run stops 0.27 rad short of the gate. The second run ends 0.27 rad short of
             // Tau, which leaves a second 0.54 rad gap around angle 0.
-            foreach (var (from, to) in new[] { (0.27f, gateAngle - 0.27f), (gateAngle + 0.27f, 6.0131855f) })
+            foreach (var (from, to) in new[] { (0.27f, gateAngle - 0.27f), (gateAngle + 0.27f, MathF.Tau - 0.27f) })
             {
                 // Panels are spaced at 92% of their length, so neighbours overlap slightly on the
                 // curve.
