@@ -3,10 +3,9 @@ namespace Cross_platform.Sim.Core;
 public enum StatusType : byte
 {
     /// <summary>
-    /// A magnitude of 1 or more leaves zero or negative speed, so magnitudes are meant to stay
-    /// below 1.
+    /// The magnitude is a speed factor, so 1 or more slows nothing and slows stay below 1.
     /// </summary>
-    Slow = 0,             // move at (1f - magnitude) speed
+    Slow = 0,             // move at magnitude times speed (0.6 = 40% slower)
     Root,                 // can't move
     Stun,                 // can't move and can't cast
     Haste,                // move at magnitude times speed (1.3 = 30% faster)

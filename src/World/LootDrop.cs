@@ -8,7 +8,7 @@ public sealed class LootDrop
 {
     public int Id;
     public Vector3 Position;
-    public ushort ItemId;     // ItemRegistry wire index
+    public ushort ItemId;     // Items catalog id
     public int Count;
     /// <summary>
     /// Protection lasts only until ProtectedUntilTick; after that anyone may pick it up.
