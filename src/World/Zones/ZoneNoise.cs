@@ -9,9 +9,9 @@ public static class ZoneNoise {
             // unchecked makes the multiplications wrap, so the same lattice point always hashes
             // the same way.
             int h = (int)seed * 0x27D4EB2D ^ x * unchecked((int)0x85EBCA6B) ^ y * unchecked((int)0xC2B2AE35);
-            h = (h ^ (int)(h >>> 15)) * 0x2C1B3C6D;
-            h = (h ^ (int)(h >>> 12)) * 0x297A2D39;
-            h = (h ^ (int)(h >>> 15));
+            h = (h ^ (h >>> 15)) * 0x2C1B3C6D;
+            h = (h ^ (h >>> 12)) * 0x297A2D39;
+            h = (h ^ (h >>> 15));
             return (uint)h;
         }
     }
