@@ -1578,7 +1578,7 @@ public sealed partial class SimWorld
             e.Mana = e.MaxMana;
             if (e.Kind == EntityKind.Player)
             {
-                e.PassivePoints++;
+                e.PassivePoints += Progression.PassivePointsPerLevel;
             }
 
             Events.Add(new SimEvent { Type = SimEventType.LevelUp, Tick = Tick, A = e.Id, Value = e.Level, Position = e.Position });

@@ -69,8 +69,8 @@ public static class ProvingGrounds
         mesh.AddFloor(0f, 0f, Size, Size, 0f, 8f, SurfaceType.Grass);
         // The boundary walls are 1 m thick and sit outside 0..96. The Z-edge walls span X -1..97
         // so that they close the corners.
-        mesh.AddBox(new Vector3(-1, 0, -1), new Vector3(97, BoundaryWallHeight, 0), SurfaceType.Stone, SurfaceType.Stone, false);
-        mesh.AddBox(new Vector3(-1, 0, Size), new Vector3(97, BoundaryWallHeight, Size + 1), SurfaceType.Stone, SurfaceType.Stone, false);
+        mesh.AddBox(new Vector3(-1, 0, -1), new Vector3(Size + 1, BoundaryWallHeight, 0), SurfaceType.Stone, SurfaceType.Stone, false);
+        mesh.AddBox(new Vector3(-1, 0, Size), new Vector3(Size + 1, BoundaryWallHeight, Size + 1), SurfaceType.Stone, SurfaceType.Stone, false);
         mesh.AddBox(new Vector3(-1, 0, 0), new Vector3(0, BoundaryWallHeight, Size), SurfaceType.Stone, SurfaceType.Stone, false);
         mesh.AddBox(new Vector3(Size, 0, 0), new Vector3(Size + 1, BoundaryWallHeight, Size), SurfaceType.Stone, SurfaceType.Stone, false);
         mesh.AddBox(new Vector3(45, 0, 45), new Vector3(51, 0.05f, 51), SurfaceType.MetalFloor, SurfaceType.MetalFloor, false);
