@@ -7,8 +7,8 @@ namespace Cross_platform.Sim.World;
 /// <summary>A resource node a zone contributes (consumed by ResourceNode.BuildAll).</summary>
 public readonly record struct ResourceNodeSpawn(string DefKey, Vector3 Position);
 
-/// <summary>A dungeon portal out in the world leading to a zone (the folded-away
-/// InstanceDef.Portal). Driven the same way as a building door: walk into it.</summary>
+/// <summary>A dungeon portal out in the world leading to a zone. Driven the same way as a
+/// building door: walk into it.</summary>
 public readonly record struct DungeonEntranceSpawn(
     string TargetZoneId, Vector3 Position, int MinLevel, int MaxPlayers, bool Instanced = true);
 
@@ -45,8 +45,7 @@ public sealed class WorldDef
     public List<Landmark> Landmarks { get; } = new List<Landmark>();
     /// <summary>Gathering nodes this zone contributes (resource nodes merged into its spawn).</summary>
     public List<ResourceNodeSpawn> ResourceNodes { get; } = new List<ResourceNodeSpawn>();
-    /// <summary>Dungeon portals placed in this world leading to other zones — the
-    /// absorbed InstanceDef.Portal world attachments.</summary>
+    /// <summary>Dungeon portals placed in this world leading to other zones.</summary>
     public List<DungeonEntranceSpawn> DungeonEntrances { get; } = new List<DungeonEntranceSpawn>();
 
     public string Atmosphere { get; init; } = ""; // key into AtmosphereDefs (auras/sky on enter)
@@ -116,8 +115,8 @@ public sealed class ModelCatalog
     }
 }
 
-/// <summary>The lifted <c>Zone</c> volume schema: a kinded axis-aligned box to judge a
-/// determinism violation (a mob killing a player in a safe zone) against.
+/// <summary>A kinded axis-aligned box to judge a determinism violation (a mob killing a
+/// player in a safe zone) against.
 /// Authored in the world atlas, not derived.</summary>
 public readonly record struct ZoneVolume(string Name, ZoneKind Kind, Vector3 Min, Vector3 Max)
 {
