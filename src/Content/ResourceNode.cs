@@ -5,7 +5,7 @@ using Cross_platform.Shared.Enums;
 namespace Cross_platform.Sim.Content;
 
 // A gatherable world node's *behaviour* (name, what it yields, element, respawn). The node's *state*
-// (position, available, timer) lives in SimEntityDef/EntityView; the spot's data lives in the scene's SpotJson.
+// (position, available, timer) lives in World.ResourceNode; the spot's data lives in the world's ResourceNodeSpawn.
 public sealed record ResourceNodeDef
 {
     public required string Key         { get; init; }                          // e.g. "iron_vein"
